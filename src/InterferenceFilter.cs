@@ -61,6 +61,19 @@ namespace SignalInterference
             try { dsp.Process(data, channels, Mode); } catch { }
         }
 
+        /// <summary>
+        /// The kind of source a filter sits on, as its mode.
+        /// </summary>
+        internal enum Kind
+        {
+            Voice = ModeVoice,
+            Walkie = ModeRelay,
+        }
+
+        internal static InterferenceFilter GetOrAdd(AudioSource src) => GetOrAdd(src, ModeVoice);
+
+        internal static InterferenceFilter GetOrAdd(AudioSource src, Kind kind) => GetOrAdd(src, (int)kind);
+
         internal static InterferenceFilter GetOrAdd(AudioSource src, int mode)
         {
             if (src == null) return null;

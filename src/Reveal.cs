@@ -70,4 +70,13 @@ namespace SignalInterference
                 ? Odds.OrbitLine(S.ChancePercent, S.Weather) : null;
         }
     }
+
+    /// <summary>
+    /// The report kinds a client sends the host, under Net's wire values.
+    /// </summary>
+    internal static class ReportKind
+    {
+        internal const byte Revealed = Net.ReportSymptom;
+        internal const byte UsedNextFail = Net.ReportFailNextUsed;
+    }
 }

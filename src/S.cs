@@ -130,4 +130,18 @@ namespace SignalInterference
             Effects.OnStateChanged(was);
         }
     }
+
+    /// <summary>
+    /// The synced flag bits under the names of the symptoms they switch.
+    /// </summary>
+    internal static class Symptoms
+    {
+        internal const int RadioStatic = S.F_Voice;
+        internal const int WalkieStatic = S.F_Relayed;
+        internal const int RadioLines = S.F_ChildScan;
+        internal const int WalkieRandom = S.F_Crackle;
+        internal const int MapNoise = S.F_Radar;
+        internal const int Lightning = S.F_Lightning;
+        internal const int WalkiesOnly = S.F_HeldOnly;
+    }
 }
