@@ -1,0 +1,7 @@
+namespace Example
+{
+    internal static class Mods
+    {
+        internal static void Load() { }
+    }
+}

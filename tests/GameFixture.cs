@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using Example;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+namespace SignalInterference.Tests
+{
+    /// <summary>
+    /// The example's game with the plug-in loaded once, as BepInEx loads it, in a folder of its own
+    /// whose config file a user has edited. The plug-in's state is static, so every test that uses
+    /// it is in this one collection and starts from a fresh session (the code's own session end).
+    /// </summary>
+    public sealed class GameFixture
+    {
+        public readonly Game Game;
+        public readonly StringWriter Log = new StringWriter();
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "si-tests-" + Guid.NewGuid().ToString("N"));
+
+        public GameFixture()
+        {
+            Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "talvotor.signalinterference.cfg"),
+                "[Timing]\nStartDelaySeconds = 1-2\n\n[Debug]\nLogRolls = true\n");
+            Environment.CurrentDirectory = Folder;
+            Console.SetOut(TextWriter.Synchronized(Log));
+            Game = new Game(0, false, false);
+        }
+
+        /// <summary>Ends the session and starts a new one in orbit, with the test's config.</summary>
+        public Game Fresh()
+        {
+            Runner.Tripped = false;
+            NetworkManager.Singleton.Shutdown();
+            Engine.Run(0.5f);
+            Plugin.RevealInDayInfo.Value = RevealMode.OnLanding;
+            Plugin.CalmSpellSeconds.Value = "90-240";
+            Game.Do("leave");
+            Game.Do("moon 5 Stormy 85 Rend");
+            NetworkManager.Singleton.StartHost(0);
+            Engine.Run(0.5f);
+            Log.GetStringBuilder().Clear();
+            return Game;
+        }
+    }
+
+    [CollectionDefinition("game", DisableParallelization = true)]
+    public class GameCollection : ICollectionFixture<GameFixture> { }
+}
