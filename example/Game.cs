@@ -24,7 +24,6 @@ namespace Example
         private readonly SignalTranslator _translator;
         private readonly StormyWeather _storm;
         private readonly PlayerControllerB _local;
-        private readonly List<FlashlightItem> _flashlights = new List<FlashlightItem>();
         private readonly System.Random _rng = new System.Random();
         private string _terminalResult = "nothing typed yet";
         private int _messages;
@@ -108,6 +107,21 @@ namespace Example
                     case "state":
                         string[] state = SignalInterference.Debug.TodayState();
                         return state.Length == 0 ? "TodayState: (empty: not the host)" : string.Join("\n", state);
+                    case "walkie": return Walkie(rest);
+                    case "talk": return Talk(rest == "on");
+                    case "flashlight": return Flashlight();
+                    case "door":
+                    case "mine": return Accessible(rest, w[0] == "door");
+                    case "code": return Code(rest);
+                    case "translate": return Translate(rest);
+                    case "lightning":
+                        _storm.LightningStrike();
+                        return "Lightning strikes.";
+                    case "listen": return Listen();
+                    case "attach": return "Radio.Attach: " + Radio.Attach(OtherModSource()) + Filter(" ", OtherModSource());
+                    case "detach":
+                        Radio.Detach(OtherModSource());
+                        return "Radio.Detach:" + Filter(" ", OtherModSource());
                     case "show": return Show();
                     case "quit":
                         NetworkManager.Singleton.Shutdown();
@@ -150,10 +164,151 @@ namespace Example
             return "The ship left; back in orbit.";
         }
 
+        private string Walkie(string where)
+        {
+            if (where != "held" && where != "pocket" && where != "floor") return "walkie held|pocket|floor";
+            var w = Add<WalkieTalkie>("WalkieTalkie" + WalkieTalkie.allWalkieTalkies.Count);
+            w.thisAudio = w.gameObject.AddComponent<AudioSource>();
+            w.target = Child(w.transform, "Target").AddComponent<AudioSource>();
+            w.wallAudio = Child(w.transform, "WallAudio").AddComponent<AudioSource>();
+            w.startTransmissionSFX = new[] { Clip("walkie_on") };
+            w.stopTransmissionSFX = new[] { Clip("walkie_off") };
+            w.insertedBattery = new Battery(false, 1f);
+            w.isBeingUsed = true;
+            if (where != "floor")
+            {
+                w.transform.SetParent(_local.transform);
+                w.playerHeldBy = _local;
+                w.isPocketed = where == "pocket";
+            }
+            if (where == "held")
+            {
+                _local.holdingWalkieTalkie = true;
+                _local.currentlyHeldObjectServer = w;
+            }
+            return "A switched-on walkie is " + (where == "floor" ? "on the floor" : where == "held" ? "in your hands" : "in your pocket") + ".";
+        }
+
+        private static GameObject Child(Transform parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent);
+            return go;
+        }
+
+        private PlayerControllerB Other => _round.allPlayerScripts.First(p => p != _local);
+
+        private string Talk(bool on)
+        {
+            Other.speakingToWalkieTalkie = on;
+            Other.holdingWalkieTalkie = on;
+            _round.UpdatePlayerVoiceEffects();
+            return Other.name + (on ? " speaks into a walkie." : " stops talking.");
+        }
+
+        private string Flashlight()
+        {
+            var f = Add<FlashlightItem>("Flashlight" + UnityEngine.Object.FindObjectsOfType<FlashlightItem>().Length);
+            f.isBeingUsed = true;
+            f.playerHeldBy = _local;
+            return "A flashlight is switched on.";
+        }
+
+        private static string Accessible(string code, bool door)
+        {
+            var t = Add<TerminalAccessibleObject>(door ? "BigDoor" : "Landmine");
+            t.objectCode = code;
+            t.isBigDoor = door;
+            return (door ? "A big door" : "A mine") + " with code " + code + " appears.";
+        }
+
+        private static string Describe(TerminalAccessibleObject t) =>
+            t.isBigDoor ? "door " + t.objectCode + (t.isDoorOpen ? " open" : " closed") : "mine " + t.objectCode + (t.isPoweredOn ? " armed" : " disarmed");
+
+        private string Code(string code)
+        {
+            var hits = UnityEngine.Object.FindObjectsOfType<TerminalAccessibleObject>().Where(t => t.objectCode == code).ToArray();
+            int calls = hits.Sum(t => t.callsFromTerminal);
+            _terminal.CallFunctionInAccessibleTerminalObject(code);
+            _terminalResult = hits.Length == 0 ? "code '" + code + "': no such object"
+                : "code " + code + (hits.Sum(t => t.callsFromTerminal) == calls ? " didn't get through: " : " got through: ")
+                  + string.Join(", ", hits.Select(Describe));
+            return "Terminal: " + _terminalResult;
+        }
+
+        private string Translate(string text)
+        {
+            _hud.signalTranslatorText = null;
+            _hud.StartCoroutine(_hud.DisplaySignalTranslatorMessage(text, _messages++, _translator));
+            return "Signal translator: " + TranslatorText;
+        }
+
+        private string TranslatorText => _hud.signalTranslatorText ?? "(lost: only static)";
+
+        /// <summary>A tone block through each voice and walkie source, as the audio thread would.</summary>
+        private string Listen()
+        {
+            var sources = _round.allPlayerScripts.Select(p => (p.name + " voice", p.currentVoiceChatAudioSource))
+                .Concat(WalkieTalkie.allWalkieTalkies.Select(w => (w.name + " relay", w.target)));
+            var sb = new StringBuilder();
+            foreach (var (label, src) in sources)
+            {
+                var block = new float[2048];
+                for (int i = 0; i < block.Length; i++) block[i] = 0.3f * (float)Math.Sin(2 * Math.PI * 440 * (i / 2) / 48000.0);
+                float rmsIn = Rms(block);
+                src.RunFilters(block, 2);
+                sb.Append(label).Append(": level in ").Append(rmsIn.ToString("0.0000")).Append(", out ")
+                  .Append(Rms(block).ToString("0.0000")).AppendLine(Filter(", ", src));
+            }
+            return sb.ToString().TrimEnd();
+        }
+
+        private static float Rms(float[] block) => (float)Math.Sqrt(block.Sum(v => (double)v * v) / block.Length);
+
+        private static string Filter(string sep, AudioSource src)
+        {
+            var f = src != null ? src.GetComponent<InterferenceFilter>() : null;
+            return sep + (f == null ? "no filter" : f.enabled ? "filter on" : "filter off");
+        }
+
+        private WalkieTalkie Held => WalkieTalkie.allWalkieTalkies.FirstOrDefault(w => w.playerHeldBy == _local && !w.isPocketed);
+
+        private AudioSource _otherMod;
+
+        /// <summary>Another mod's own radio source, on the walkie in the local player's hands.</summary>
+        private AudioSource OtherModSource()
+        {
+            if (_otherMod == null && Held != null)
+            {
+                _otherMod = Child(Held.transform, "OtherModRadio").AddComponent<AudioSource>();
+                _otherMod.Play();
+            }
+            return _otherMod;
+        }
+
         private string Show()
         {
             var sb = new StringBuilder();
             sb.Append("Day Info: ").AppendLine(InterferenceState.ShortLine ?? InterferenceState.OrbitLine ?? "(no radio line)");
+            var map = _round.mapScreen;
+            sb.Append("Map: camera ").Append(map.cam.enabled ? "on" : "off").Append(", lost-signal overlay ")
+              .Append(map.LostSignalUI.activeSelf ? "shown" : "hidden").Append(", static drawn ")
+              .Append(map.cam.targetTexture.draws).AppendLine(" times");
+            foreach (var w in WalkieTalkie.allWalkieTalkies)
+            {
+                var sources = w.GetComponentsInChildren<AudioSource>(true);
+                bool hiss = sources.Any(a => a.name == "SignalInterference_static" && a.isPlaying);
+                sb.Append(w.name).Append(w.playerHeldBy == null ? " (floor)" : w.isPocketed ? " (pocket)" : " (held)")
+                  .Append(": static ").Append(hiss ? "playing" : "quiet").Append(", clicks ").Append(w.thisAudio.oneShots)
+                  .Append(",").Append(Filter(" relay ", w.target))
+                  .Append(", muted lines ").AppendLine(sources.Count(a => a.mute).ToString());
+            }
+            var receiver = UnityEngine.Object.FindObjectsOfType<AudioSource>().FirstOrDefault(a => a.name == "SignalInterference_radio2d");
+            if (receiver != null) sb.Append("Your walkie's receiver (2D): ").AppendLine(receiver.isPlaying ? "static playing" : "quiet");
+            foreach (var f in UnityEngine.Object.FindObjectsOfType<FlashlightItem>())
+                sb.Append(f.name).Append(": ").AppendLine(f.flashlightInterferenceLevel > 0 ? "flickering" : "steady");
+            sb.Append("Signal translator: ").AppendLine(_messages == 0 ? "(no message yet)" : TranslatorText);
+            sb.Append("Terminal: ").AppendLine(_terminalResult);
             sb.Append("Radio: Active=").Append(Radio.Active).Append(", Severity=").Append(Radio.Severity)
               .Append(", Serial=").Append(Radio.Serial).Append(", HeldWalkiesOnly=").Append(Radio.HeldWalkiesOnly);
             return sb.ToString();

@@ -34,8 +34,15 @@ namespace SignalInterference.Tests
             Runner.Tripped = false;
             NetworkManager.Singleton.Shutdown();
             Engine.Run(0.5f);
+            foreach (var o in UnityEngine.Object.FindObjectsOfType<GrabbableObject>()) UnityEngine.Object.Destroy(o.gameObject);
+            foreach (var o in UnityEngine.Object.FindObjectsOfType<TerminalAccessibleObject>()) UnityEngine.Object.Destroy(o.gameObject);
+            Game.Do("talk off");
             Plugin.RevealInDayInfo.Value = RevealMode.OnLanding;
             Plugin.CalmSpellSeconds.Value = "90-240";
+            Plugin.CodeFailScale.Value = 1f;
+            Plugin.CodeFailTargets.Value = CodeTargets.All;
+            Plugin.MapNoiseStyle.Value = NoiseStyle.Auto;
+            Plugin.Flicker.Value = false;
             Game.Do("leave");
             Game.Do("moon 5 Stormy 85 Rend");
             NetworkManager.Singleton.StartHost(0);

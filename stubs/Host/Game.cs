@@ -186,9 +186,11 @@ public class TerminalAccessibleObject : MonoBehaviour
     public bool isBigDoor;
     public bool isDoorOpen;
     public bool isPoweredOn = true;
+    public int callsFromTerminal;
 
     public void CallFunctionFromTerminal()
     {
+        callsFromTerminal++;
         if (isBigDoor) isDoorOpen = true;
         else isPoweredOn = false;
     }
