@@ -29,7 +29,7 @@ namespace SignalInterference.Tests
         }
 
         /// <summary>Ends the session and starts a new one in orbit, with the test's config.</summary>
-        public Game Fresh()
+        public Game Fresh(int port = 0)
         {
             Runner.Tripped = false;
             NetworkManager.Singleton.Shutdown();
@@ -45,7 +45,7 @@ namespace SignalInterference.Tests
             Plugin.Flicker.Value = false;
             Game.Do("leave");
             Game.Do("moon 5 Stormy 85 Rend");
-            NetworkManager.Singleton.StartHost(0);
+            NetworkManager.Singleton.StartHost(port);
             Engine.Run(0.5f);
             Log.GetStringBuilder().Clear();
             return Game;

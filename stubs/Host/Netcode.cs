@@ -155,6 +155,7 @@ namespace Unity.Netcode
         {
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
+            _nextClientId = 0;
             Begin(true, ServerClientId);
             IsConnectedClient = true;
             _clients.Add(ServerClientId);
