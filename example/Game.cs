@@ -122,6 +122,9 @@ namespace Example
                     case "detach":
                         Radio.Detach(OtherModSource());
                         return "Radio.Detach:" + Filter(" ", OtherModSource());
+                    case "registry":
+                    case "flare":
+                    case "mimic": return Mod(w[0], rest);
                     case "show": return Show();
                     case "quit":
                         NetworkManager.Singleton.Shutdown();
@@ -286,6 +289,29 @@ namespace Example
             return _otherMod;
         }
 
+        private string Mod(string which, string arg)
+        {
+            if (!Mods.Loaded) return "No such mod installed (start with --mods).";
+            switch (which)
+            {
+                case "registry":
+                    Mods.Call("WeatherRegistry.WeatherManager", "Report", arg);
+                    return "WeatherRegistry reports the weather as " + arg + ".";
+                case "flare":
+                    Mods.Call("VoxxWeatherPlugin.Weathers.SolarFlareWeather", "Set", arg == "on");
+                    return "Solar flare " + (arg == "on" ? "on." : "off.");
+                default:
+                    if (arg != "on")
+                    {
+                        Mods.Call("MimicPlus.RadioPlayer", "Stop");
+                        return "The Mimic+ line stops.";
+                    }
+                    if (Held == null) return "Mimic+ plays on a walkie: take one in your hands first.";
+                    Mods.Call("MimicPlus.RadioPlayer", "Play", Held);
+                    return "A Mimic+ line plays on your walkie.";
+            }
+        }
+
         private string Show()
         {
             var sb = new StringBuilder();
@@ -302,6 +328,13 @@ namespace Example
                   .Append(": static ").Append(hiss ? "playing" : "quiet").Append(", clicks ").Append(w.thisAudio.oneShots)
                   .Append(",").Append(Filter(" relay ", w.target))
                   .Append(", muted lines ").AppendLine(sources.Count(a => a.mute).ToString());
+            }
+            foreach (var line in UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.name == "mp_radio_3d"))
+            {
+                var distortion = line.GetComponents<MonoBehaviour>().FirstOrDefault(b => b.GetType().Name == "WalkieDistortionFilter");
+                sb.Append("Mimic+ line: ").Append(line.isPlaying ? "playing" : "stopped").Append(",").Append(Filter(" interference ", line))
+                  .Append(", LethalElements distortion ").Append(distortion == null ? "none" : distortion.enabled ? "on" : "off")
+                  .AppendLine(line.mute ? ", muted" : "");
             }
             var receiver = UnityEngine.Object.FindObjectsOfType<AudioSource>().FirstOrDefault(a => a.name == "SignalInterference_radio2d");
             if (receiver != null) sb.Append("Your walkie's receiver (2D): ").AppendLine(receiver.isPlaying ? "static playing" : "quiet");

@@ -148,5 +148,19 @@ namespace SignalInterference.Tests
             Assert.Equal("Radio.Attach: True filter on", _game.Do("attach"));
             Assert.Equal("Radio.Detach: filter off", _game.Do("detach"));
         }
+
+        [Fact]
+        public void HeldWalkiesOnlyMutesLinesOnWalkiesNobodyHolds()
+        {
+            SevereDay();
+            _game.Do("walkie floor");
+            var line = new GameObject("OtherModLine");
+            line.transform.SetParent(WalkieTalkie.allWalkieTalkies[0].transform);
+            var src = line.AddComponent<AudioSource>();
+            Assert.True(Radio.Attach(src));
+            Assert.Contains("muted lines 1", _game.Do("show"));
+            _game.Do("stop");
+            Assert.False(src.mute);
+        }
     }
 }

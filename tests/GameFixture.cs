@@ -8,7 +8,7 @@ using Xunit;
 namespace SignalInterference.Tests
 {
     /// <summary>
-    /// The example's game with the plug-in loaded once, as BepInEx loads it, in a folder of its own
+    /// The example's game, with the other mods installed, and the plug-in loaded once, as BepInEx loads it, in a folder of its own
     /// whose config file a user has edited. The plug-in's state is static, so every test that uses
     /// it is in this one collection and starts from a fresh session (the code's own session end).
     /// </summary>
@@ -25,7 +25,7 @@ namespace SignalInterference.Tests
                 "[Timing]\nStartDelaySeconds = 1-2\n\n[Debug]\nLogRolls = true\n");
             Environment.CurrentDirectory = Folder;
             Console.SetOut(TextWriter.Synchronized(Log));
-            Game = new Game(0, false, false);
+            Game = new Game(0, false, true);
         }
 
         /// <summary>Ends the session and starts a new one in orbit, with the test's config.</summary>
@@ -37,6 +37,9 @@ namespace SignalInterference.Tests
             foreach (var o in UnityEngine.Object.FindObjectsOfType<GrabbableObject>()) UnityEngine.Object.Destroy(o.gameObject);
             foreach (var o in UnityEngine.Object.FindObjectsOfType<TerminalAccessibleObject>()) UnityEngine.Object.Destroy(o.gameObject);
             Game.Do("talk off");
+            Game.Do("registry");
+            Game.Do("flare off");
+            Engine.Run(2.5f);
             Plugin.RevealInDayInfo.Value = RevealMode.OnLanding;
             Plugin.CalmSpellSeconds.Value = "90-240";
             Plugin.CodeFailScale.Value = 1f;
