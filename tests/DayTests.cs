@@ -91,6 +91,16 @@ namespace SignalInterference.Tests
         }
 
         [Fact]
+        public void RevealNeverKeepsTheMoonLineHidden()
+        {
+            Plugin.RevealInDayInfo.Value = RevealMode.Never;
+            _game.Do("land");
+            _game.Do("force 1");
+            Reveal.Symptom("test");
+            Assert.Contains("Day Info: (no radio line)", _game.Do("show"));
+        }
+
+        [Fact]
         public void DebugIsRefusedOffTheHostAndUnknownBurstsAnswerFalse()
         {
             Assert.Equal("Burst: False", _game.Do("burst nosuch"));
