@@ -258,10 +258,11 @@ namespace Example
             {
                 var block = new float[2048];
                 for (int i = 0; i < block.Length; i++) block[i] = 0.3f * (float)Math.Sin(2 * Math.PI * 440 * (i / 2) / 48000.0);
-                float rmsIn = Rms(block);
-                src.RunFilters(block, 2);
-                sb.Append(label).Append(": level in ").Append(rmsIn.ToString("0.0000")).Append(", out ")
-                  .Append(Rms(block).ToString("0.0000")).AppendLine(Filter(", ", src));
+                float[] heard = (float[])block.Clone();
+                src.RunFilters(heard, 2);
+                sb.Append(label).Append(": level in ").Append(Rms(block).ToString("0.0000")).Append(", out ")
+                  .Append(Rms(heard).ToString("0.0000")).Append(heard.SequenceEqual(block) ? ", unchanged" : ", changed")
+                  .AppendLine(Filter(", ", src));
             }
             return sb.ToString().TrimEnd();
         }

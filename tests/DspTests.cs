@@ -5,8 +5,13 @@ namespace SignalInterference.Tests
 {
     /// <summary>RadioDsp's rules. Its settings are static and the game tests set them too, so these run in that collection.</summary>
     [Collection("game")]
-    public class DspTests
+    public class DspTests : System.IDisposable
     {
+        // Events counted here would read as a symptom on the next game test's day.
+        private readonly int _voiceEvents = RadioDsp.VoiceEventSerial;
+
+        public void Dispose() { RadioDsp.VoiceEventSerial = _voiceEvents; }
+
         private static float[] Tone(int frames) =>
             Enumerable.Range(0, frames * 2).Select(i => 0.3f * (float)System.Math.Sin(i / 2 * 0.0576)).ToArray();
 

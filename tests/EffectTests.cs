@@ -29,10 +29,9 @@ namespace SignalInterference.Tests
             SevereDay();
             _game.Do("talk on");
             string on = Line(_game.Do("listen"), "Player1 voice");
-            Assert.EndsWith("filter on", on);
-            Assert.DoesNotMatch("level in (\\S+), out \\1,", on);
+            Assert.EndsWith(", changed, filter on", on);
             _game.Do("talk off");
-            Assert.Equal("Player1 voice: level in 0.2130, out 0.2130, filter off", Line(_game.Do("listen"), "Player1 voice"));
+            Assert.Equal("Player1 voice: level in 0.2130, out 0.2130, unchanged, filter off", Line(_game.Do("listen"), "Player1 voice"));
         }
 
         [Fact]
