@@ -66,7 +66,6 @@ namespace SignalInterference
         /// </summary>
         internal enum Kind
         {
-            Voice = ModeVoice,
             Walkie = ModeRelay,
         }
 

@@ -27,6 +27,7 @@ namespace SignalInterference.Tests
             Assert.Contains("StartDelaySeconds = 1-2", cfg);
             Assert.Equal(41, System.Text.RegularExpressions.Regex.Matches(cfg, @"(?m)^\w+ = ").Count);
             Assert.True(Plugin.LogRolls.Value);
+            Assert.Contains("[Info   :SignalInterference] SignalInterference 1.0.1 loaded (15 hooks). Enabled=True.", _f.LoadLog);
             Assert.Equal(1.6f, Plugin.BadFactor.Value);
         }
 

@@ -16,6 +16,7 @@ namespace SignalInterference.Tests
     {
         public readonly Game Game;
         public readonly StringWriter Log = new StringWriter();
+        public readonly string LoadLog;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "si-tests-" + Guid.NewGuid().ToString("N"));
 
         public GameFixture()
@@ -26,6 +27,7 @@ namespace SignalInterference.Tests
             Environment.CurrentDirectory = Folder;
             Console.SetOut(TextWriter.Synchronized(Log));
             Game = new Game(0, false, true);
+            LoadLog = Log.ToString();
         }
 
         /// <summary>Ends the session and starts a new one in orbit, with the test's config.</summary>
@@ -42,6 +44,7 @@ namespace SignalInterference.Tests
             Engine.Run(2.5f);
             Plugin.RevealInDayInfo.Value = RevealMode.OnLanding;
             Plugin.CalmSpellSeconds.Value = "90-240";
+            Plugin.BadSpellSeconds.Value = "30-90";
             Plugin.CodeFailScale.Value = 1f;
             Plugin.CodeFailTargets.Value = CodeTargets.All;
             Plugin.MapNoiseStyle.Value = NoiseStyle.Auto;
