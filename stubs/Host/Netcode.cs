@@ -29,7 +29,6 @@ namespace Unity.Netcode
         public FastBufferWriter(int size, Unity.Collections.Allocator allocator) { _buffer = new byte[size]; }
 
         public int Length { get; private set; }
-        public int Capacity => _buffer.Length;
 
         public void WriteValueSafe(in byte value) => Put(new[] { value });
         public void WriteValueSafe(in bool value) => Put(new[] { value ? (byte)1 : (byte)0 });
@@ -66,8 +65,6 @@ namespace Unity.Netcode
         private int _pos;
 
         public FastBufferReader(byte[] data, Unity.Collections.Allocator allocator) { _data = data; }
-
-        public int Length => _data.Length;
 
         public void ReadValueSafe(out byte value) => value = Take(1)[0];
         public void ReadValueSafe(out bool value) => value = Take(1)[0] != 0;
@@ -135,15 +132,11 @@ namespace Unity.Netcode
 
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsHost => IsServer;
-        public bool IsClient { get; private set; }
         public bool IsConnectedClient { get; private set; }
-        public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => _clients;
         public CustomMessagingManager CustomMessagingManager { get; private set; }
 
         public event Action<ulong> OnClientConnectedCallback;
-        public event Action<ulong> OnClientDisconnectCallback;
 
         private void Awake()
         {
@@ -156,7 +149,7 @@ namespace Unity.Netcode
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
             _nextClientId = 0;
-            Begin(true, ServerClientId);
+            Begin(true);
             IsConnectedClient = true;
             _clients.Add(ServerClientId);
             new Thread(Accept) { IsBackground = true }.Start(_listener);
@@ -167,18 +160,16 @@ namespace Unity.Netcode
         {
             _server = new TcpClient();
             _server.Connect(IPAddress.Loopback, port);
-            Begin(false, 0);
+            Begin(false);
             _links[ServerClientId] = new BinaryWriter(_server.GetStream());
             new Thread(() => Receive(ServerClientId, _server)) { IsBackground = true }.Start();
             return true;
         }
 
-        private void Begin(bool server, ulong localId)
+        private void Begin(bool server)
         {
             IsListening = true;
             IsServer = server;
-            IsClient = true;
-            LocalClientId = localId;
             CustomMessagingManager = new CustomMessagingManager(this);
         }
 
@@ -186,7 +177,7 @@ namespace Unity.Netcode
         public void Shutdown()
         {
             if (!IsListening) return;
-            IsListening = IsServer = IsClient = IsConnectedClient = false;
+            IsListening = IsServer = IsConnectedClient = false;
             _listener?.Stop();
             _server?.Close();
             lock (_links)
@@ -244,7 +235,7 @@ namespace Unity.Netcode
         {
             if (!IsListening) return;
             if (IsServer) _clients.Add(id);
-            else { LocalClientId = id; IsConnectedClient = true; }
+            else IsConnectedClient = true;
             OnClientConnectedCallback?.Invoke(id);
         }
 
@@ -254,7 +245,6 @@ namespace Unity.Netcode
             if (!IsServer) { Shutdown(); return; }
             lock (_links) _links.Remove(id);
             _clients.Remove(id);
-            OnClientDisconnectCallback?.Invoke(id);
         }
 
         internal void Send(ulong clientId, string name, byte[] payload)

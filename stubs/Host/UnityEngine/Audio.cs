@@ -3,7 +3,6 @@
 // and RunFilters, through which the host's part pushes a block of samples the way Unity's audio
 // thread does: through OnAudioFilterRead of each enabled component on the source's object.
 using System;
-using System.Reflection;
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -39,12 +38,6 @@ namespace UnityEngine
         public bool SetData(float[] data, int offsetSamples)
         {
             Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
             return true;
         }
     }
@@ -103,9 +96,7 @@ namespace UnityEngine
         {
             foreach (var b in gameObject.GetComponents<MonoBehaviour>())
             {
-                if (!b.enabled) continue;
-                MethodInfo m = b.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                m?.Invoke(b, new object[] { data, channels });
+                if (b.enabled) Engine.Call(b, "OnAudioFilterRead", data, channels);
             }
         }
     }

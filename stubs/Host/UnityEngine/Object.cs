@@ -136,8 +136,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             return gameObject.Tree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();

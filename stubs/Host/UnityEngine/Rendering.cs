@@ -52,8 +52,6 @@ namespace UnityEngine
 
         /// <summary>How many times something was drawn into this texture.</summary>
         public int draws { get; internal set; }
-
-        public Color32 GetPixel(int x, int y) => Pixels[y * width + x];
     }
 
     public sealed class Camera : Behaviour
