@@ -72,8 +72,7 @@ namespace Example
             var p = Add<PlayerControllerB>("Player" + i);
             p.playerClientId = (ulong)i;
             p.isPlayerControlled = true;
-            var voice = new GameObject("VoicePlayback" + i);
-            voice.transform.SetParent(p.transform);
+            var voice = Child(p.transform, "VoicePlayback" + i);
             p.currentVoiceChatAudioSource = voice.AddComponent<AudioSource>();
             voice.AddComponent<AudioHighPassFilter>().enabled = false;
             voice.AddComponent<PlayerVoiceIngameSettings>().voiceAudio = p.currentVoiceChatAudioSource;

@@ -21,6 +21,12 @@ namespace SignalInterference.Tests
 
         private void HostFrame() => Engine.Frame();
 
+        /// <summary>Runs the host's frames until <paramref name="done"/> holds, for up to 5 s.</summary>
+        private void HostUntil(System.Func<bool> done)
+        {
+            for (int i = 0; i < 500 && !done(); i++) { System.Threading.Thread.Sleep(10); HostFrame(); }
+        }
+
         [Fact]
         public void HostStateReachesTheClientAndAnotherVersionIsIgnored()
         {
@@ -82,13 +88,13 @@ namespace SignalInterference.Tests
                 client.Until("show", "Severity=3", HostFrame);
                 Assert.Null(InterferenceState.ShortLine);
                 client.Ask("code a1");
-                for (int i = 0; i < 500 && S.FailNext; i++) { System.Threading.Thread.Sleep(10); HostFrame(); }
+                HostUntil(() => !S.FailNext);
                 Assert.False(S.FailNext);
                 Assert.Equal("Radio: signal breaking up today", InterferenceState.ShortLine);
                 Assert.Contains("Day Info: Radio: signal breaking up today", client.Until("show", "breaking up", HostFrame));
             }
             // The client's quit leaves the host running, with the client gone.
-            for (int i = 0; i < 500 && NetworkManager.Singleton.ConnectedClientsIds.Count > 1; i++) { System.Threading.Thread.Sleep(10); HostFrame(); }
+            HostUntil(() => NetworkManager.Singleton.ConnectedClientsIds.Count == 1);
             Assert.Equal(new ulong[] { 0 }, NetworkManager.Singleton.ConnectedClientsIds);
             Assert.True(Radio.Active);
         }
