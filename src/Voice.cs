@@ -196,9 +196,10 @@ namespace SignalInterference
         static void GateHeld(WalkieTalkie w, AudioSource src)
         {
             if (!S.Active || !S.Has(Symptoms.WalkiesOnly) || w == null || src == null) return;
-            // Only a walkie nobody holds is muted. A source that was already muted is not
-            // recorded, so AllOff leaves it muted.
+            // Only a walkie nobody holds is muted, and a line muted here is unmuted once its walkie
+            // is held. A source that was already muted is not recorded, so AllOff leaves it muted.
             if (w.playerHeldBy == null && !src.mute) { src.mute = true; Muted.Add(src); }
+            else if (w.playerHeldBy != null && Muted.Remove(src)) src.mute = false;
         }
 
         internal static void ForgetFlareSources()

@@ -158,6 +158,12 @@ namespace SignalInterference.Tests
             var src = line.AddComponent<AudioSource>();
             Assert.True(Radio.Attach(src));
             Assert.Contains("muted lines 1", _game.Do("show"));
+            WalkieTalkie.allWalkieTalkies[0].playerHeldBy = GameNetworkManager.Instance.localPlayerController;
+            _game.Do("wait 1");
+            Assert.False(src.mute);
+            WalkieTalkie.allWalkieTalkies[0].playerHeldBy = null;
+            _game.Do("wait 1");
+            Assert.Contains("muted lines 1", _game.Do("show"));
             _game.Do("stop");
             Assert.False(src.mute);
         }
