@@ -155,8 +155,10 @@ namespace SignalInterference
                 f.SetOn(S.Active);
             }
             src.Play();
-            // Looped sources are never scheduled here; the ghost routine or StopAll stops them.
+            // Looped sources are never scheduled here, and a stop still pending for the source is
+            // dropped; the ghost routine or StopAll stops them.
             if (!loop) StopLater(src, Time.realtimeSinceStartup + seconds);
+            else for (int i = 0; i < PendingStops; i++) if (StopSrc[i] == src) StopSrc[i] = null;
         }
 
         /// <summary>
@@ -185,8 +187,8 @@ namespace SignalInterference
         internal static void StopDue(float now)
         {
             // Iterating backwards is needed because removal moves the last entry into slot i, and
-            // that entry has already been checked. Entries whose source was destroyed are dropped
-            // without a call.
+            // that entry has already been checked. Entries whose source was destroyed, or whose stop
+            // a loop dropped, are removed without a call.
             for (int i = PendingStops - 1; i >= 0; i--)
             {
                 if (StopSrc[i] == null || now >= StopAt[i])

@@ -55,6 +55,17 @@ namespace SignalInterference.Tests
         }
 
         [Fact]
+        public void GhostStaticOutlastsACrackleStartedJustBefore()
+        {
+            SevereDay();
+            _game.Do("walkie pocket");
+            _game.Do("burst crackle");
+            Bursts.Run(Bursts.Ghost, 7, 3f, 0);
+            _game.Do("wait 1.5");
+            Assert.Contains("WalkieTalkie0 (pocket): static playing, clicks 1", _game.Do("show"));
+        }
+
+        [Fact]
         public void MapFlashesAndFreezes()
         {
             SevereDay();

@@ -37,6 +37,7 @@ namespace SignalInterference.Tests
             NetworkManager.Singleton.Shutdown();
             Engine.Run(0.5f);
             foreach (var o in UnityEngine.Object.FindObjectsOfType<GrabbableObject>()) UnityEngine.Object.Destroy(o.gameObject);
+            GameNetworkManager.Instance.localPlayerController.holdingWalkieTalkie = false;
             foreach (var o in UnityEngine.Object.FindObjectsOfType<TerminalAccessibleObject>()) UnityEngine.Object.Destroy(o.gameObject);
             Game.Do("talk off");
             Game.Do("registry");
