@@ -14,16 +14,16 @@ namespace SignalInterference
         public const int ApiVersion = 1;
 
         /// <summary>True while a radio call is in progress.</summary>
-        public static bool Active => S.Active;
+        public static bool Active => DayState.Active;
 
         /// <summary>0 when no call.</summary>
-        public static int Severity => !S.Active ? 0 : S.Severity;
+        public static int Severity => !DayState.Active ? 0 : DayState.Severity;
 
         /// <summary>Changes from one call to the next.</summary>
-        public static int Serial => S.Serial;
+        public static int Serial => DayState.Serial;
 
         /// <summary>True while a call is on and radio chatter is isolated to held walkies.</summary>
-        public static bool HeldWalkiesOnly => S.Active && S.Has(Symptoms.WalkiesOnly);
+        public static bool HeldWalkiesOnly => DayState.Active && DayState.Has(Symptoms.WalkiesOnly);
 
         // ------------------------------------------------------------ source API
 
@@ -38,7 +38,7 @@ namespace SignalInterference
                 // A disabled mod or a null source returns false and touches nothing.
                 if (!Plugin.Enabled.Value || src == null) return false;
                 // Only the host marks the radio line. Clients still attach the source locally.
-                if (S.IsHost) Director.MarkRadioLine();
+                if (DayState.IsHost) Director.MarkRadioLine();
                 return Voice.AttachSource(src, null);
             }
             catch (System.Exception e) { Runner.Error("Radio.Attach", e); }

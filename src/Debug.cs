@@ -7,7 +7,7 @@ namespace SignalInterference
         public const int ApiVersion = 1;
 
         /// <summary>True on the host with the config live: the only place the forcing debug surface runs.</summary>
-        public static bool Available => S.IsHost && Plugin.Enabled != null;
+        public static bool Available => DayState.IsHost && Plugin.Enabled != null;
 
         /// <summary>Start a call NOW at the given severity. Returns false on a client.</summary>
         public static bool Force(int severity)
@@ -42,7 +42,7 @@ namespace SignalInterference
                 // No bursts before a round exists or while it is in ship phase.
                 if (round == null || round.inShipPhase) return false;
                 // Voice dropouts and garbles need a call already underway.
-                if ((which == Bursts.Dropout || which == Bursts.Garble) && !S.Active) return false;
+                if ((which == Bursts.Dropout || which == Bursts.Garble) && !DayState.Active) return false;
                 // Flicker always runs 0.6 s, map freeze 2–6 s and ghost 0.8–3 s. The other kinds
                 // get 0 and ignore it.
                 float dur = which == Bursts.Flicker ? 0.6f
@@ -63,7 +63,7 @@ namespace SignalInterference
             if (!Available) return false;
             // The flag is broadcast right away so clients agree with the host, and nothing else is
             // checked.
-            S.FailNext = true;
+            DayState.FailNext = true;
             Net.BroadcastState();
             return true;
         }

@@ -17,7 +17,7 @@ namespace SignalInterference
         }
 
         /// <summary>
-        /// Bits packed into S.Flags. Each value must stay a distinct power of two.
+        /// Bits packed into DayState.Flags. Each value must stay a distinct power of two.
         /// </summary>
         private const int FlagVoice = 1;
         private const int FlagRelayed = 2;
@@ -35,7 +35,7 @@ namespace SignalInterference
         private const int FlagFreeze = 8192;
 
         /// <summary>
-        /// Stored in S.Source and synced. TodayState shows "forced" only for SourceForced.
+        /// Stored in DayState.Source and synced. TodayState shows "forced" only for SourceForced.
         /// </summary>
         private const int SourceRoll = 1;
         private const int SourceForced = 2;
@@ -132,7 +132,7 @@ namespace SignalInterference
         internal static void EnsureDecided()
         {
             // Host only, once per day. OnShipLeave, OnBackInOrbit and OnSessionEnd clear _decided.
-            if (_decided || !S.IsHost) return;
+            if (_decided || !DayState.IsHost) return;
             var sor = StartOfRound.Instance;
             if (sor == null || sor.currentLevel == null) return;
 
@@ -147,12 +147,12 @@ namespace SignalInterference
             _landingWeatherEnum = (int)level.currentWeather;
             string weather = WeatherLink.DisplayName(level);
             _landingWeather = Odds.LandingPart(weather);
-            S.Weather = _landingWeather;
+            DayState.Weather = _landingWeather;
 
             if (IsCompany(level))
             {
                 _rollInfo = "Company moon: no roll";
-                S.ChancePercent = 0;
+                DayState.ChancePercent = 0;
                 return;
             }
 
@@ -179,12 +179,12 @@ namespace SignalInterference
             if (FlareLink.Active())
             {
                 _rollInfo = "Solar flare day: LethalElements handles the radio";
-                S.ChancePercent = 0;
+                DayState.ChancePercent = 0;
                 return;
             }
 
             float chance = ChanceFor(level, weather, out _);
-            S.ChancePercent = Mathf.RoundToInt(chance);
+            DayState.ChancePercent = Mathf.RoundToInt(chance);
             double roll = Rng.NextDouble() * 100d;
             // With a 25% chance, rolls from 0 up to just under 25 hit. ChancePercent above is only
             // the rounded display value.
@@ -210,7 +210,7 @@ namespace SignalInterference
 
         internal static void OnLanded()
         {
-            if (!S.IsHost) return;
+            if (!DayState.IsHost) return;
             // The roll must exist before the start is scheduled below.
             EnsureDecided();
             // Repeated landing calls change nothing after the first.
@@ -219,18 +219,18 @@ namespace SignalInterference
             var sor = StartOfRound.Instance;
             if (sor != null && sor.currentLevel != null)
                 _landingWeatherEnum = (int)sor.currentLevel.currentWeather;
-            if (_rolledActive && !S.Active && _startAt < 0f)
+            if (_rolledActive && !DayState.Active && _startAt < 0f)
                 _startAt = Time.realtimeSinceStartup + URange(ConfigEntryRange.StartDelay);
             _nextPoll = Time.realtimeSinceStartup + 2f;
         }
 
         internal static void OnShipLeave()
         {
-            if (!S.IsHost) return;
+            if (!DayState.IsHost) return;
             // _yesterday changes only on days that were decided. It includes mid-day hits, because
             // those set _rolledActive too.
             if (_decided) _yesterday = _rolledActive;
-            if (S.Active) End("ship left", false);
+            if (DayState.Active) End("ship left", false);
             _decided = false;
             _landed = false;
             _startAt = -1f;
@@ -268,28 +268,28 @@ namespace SignalInterference
         internal static void Start(int severity, int source)
         {
             float now = Time.realtimeSinceStartup;
-            bool wasActive = S.Active;
+            bool wasActive = DayState.Active;
             // Serial changes only when interference turns on or the severity changes. Restarting
             // at the same severity keeps it.
-            if (!S.Active || S.Severity != severity) S.Serial++;
-            S.Active = true;
-            S.Severity = Mathf.Clamp(severity, 1, 3);
-            S.Source = source;
-            S.DaySeed = Rng.Next();
+            if (!DayState.Active || DayState.Severity != severity) DayState.Serial++;
+            DayState.Active = true;
+            DayState.Severity = Mathf.Clamp(severity, 1, 3);
+            DayState.Source = source;
+            DayState.DaySeed = Rng.Next();
             // Revealed starts true only in OnLanding mode. The other modes wait for Reveal.
-            S.Revealed = Plugin.RevealInDayInfo.Value == RevealMode.OnLanding;
-            S.HaveState = true;
-            // Rates come from S.Severity, so this must follow the severity assignment.
+            DayState.Revealed = Plugin.RevealInDayInfo.Value == RevealMode.OnLanding;
+            DayState.HaveState = true;
+            // Rates come from DayState.Severity, so this must follow the severity assignment.
             FillFromConfig();
 
             _spellBad = false;
             // Factor must be set before the Interval calls below, which divide by it. Each start
             // opens with a calm spell.
-            S.Factor = Mathf.Max(0.01f, Plugin.CalmFactor.Value);
+            DayState.Factor = Mathf.Max(0.01f, Plugin.CalmFactor.Value);
             _spellEnd = now + URange(ConfigEntryRange.Calm);
-            _nextGhost = now + Interval(S.R.GhostMin, S.R.GhostMax);
-            _nextRadar = now + Interval(S.R.RadarMin, S.R.RadarMax);
-            _nextFlicker = now + Interval(S.R.FlickMin, S.R.FlickMax);
+            _nextGhost = now + Interval(DayState.Rates.GhostMin, DayState.Rates.GhostMax);
+            _nextRadar = now + Interval(DayState.Rates.RadarMin, DayState.Rates.RadarMax);
+            _nextFlicker = now + Interval(DayState.Rates.FlickMin, DayState.Rates.FlickMax);
 
             string why;
             switch (source)
@@ -298,19 +298,19 @@ namespace SignalInterference
                 case SourceWeatherChange: why = " (weather changed)"; break;
                 default: why = ""; break;
             }
-            Plugin.Log.LogInfo("Signal interference started: " + Odds.SeverityName(S.Severity) + why + ".");
+            Plugin.Log.LogInfo("Signal interference started: " + Odds.SeverityName(DayState.Severity) + why + ".");
             Effects.OnStateChanged(wasActive);
             Net.BroadcastState();
         }
 
         internal static void End(string why, bool log)
         {
-            if (!S.Active) return;
-            S.Active = false;
-            S.Severity = 0;
-            S.Factor = 1f;
+            if (!DayState.Active) return;
+            DayState.Active = false;
+            DayState.Severity = 0;
+            DayState.Factor = 1f;
             // Unlike Start, ending always bumps Serial.
-            S.Serial++;
+            DayState.Serial++;
             if (log) Plugin.Log.LogInfo("Signal interference ended (" + why + ").");
             Effects.OnStateChanged(true);
             Net.BroadcastState();
@@ -335,14 +335,14 @@ namespace SignalInterference
             if (Plugin.HeldWalkiesOnly.Value) flags |= FlagHeldOnly;
             if (Plugin.CodeFailCrackle.Value) flags |= FlagCodeFailCrackle;
             if (Plugin.NeverFailTwiceInARow.Value) flags |= FlagNeverFailTwice;
-            S.Flags = flags;
+            DayState.Flags = flags;
 
-            S.RevealModeValue = (int)Plugin.RevealInDayInfo.Value;
-            S.ShowOrbit = Plugin.ShowChanceInOrbit.Value;
-            S.CodeTargetsValue = (int)Plugin.CodeFailTargets.Value;
-            S.NoiseStyleValue = (int)Plugin.MapNoiseStyle.Value;
+            DayState.RevealModeValue = (int)Plugin.RevealInDayInfo.Value;
+            DayState.ShowOrbit = Plugin.ShowChanceInOrbit.Value;
+            DayState.CodeTargetsValue = (int)Plugin.CodeFailTargets.Value;
+            DayState.NoiseStyleValue = (int)Plugin.MapNoiseStyle.Value;
 
-            Rates rates = Rates.ForSeverity(S.Severity);
+            Rates rates = Rates.ForSeverity(DayState.Severity);
             // Negative scales are floored to 0.
             rates.Hiss *= Mathf.Max(0f, Plugin.HissScale.Value);
             rates.DropRate *= Mathf.Max(0f, Plugin.DropoutScale.Value);
@@ -351,7 +351,7 @@ namespace SignalInterference
             rates.CodeFail = Mathf.Clamp01(rates.CodeFail * Mathf.Max(0f, Plugin.CodeFailScale.Value));
             if (!Plugin.LoseMessages.Value) rates.TransLost = 0f;
             if (!Plugin.AllowFreeze.Value) rates.FreezeShare = 0f;
-            S.R.CopyFrom(rates);
+            DayState.Rates.CopyFrom(rates);
         }
 
         private static float Interval(float min, float max)
@@ -360,7 +360,7 @@ namespace SignalInterference
             if (max <= 0f) return 8.5070587e+37f;
             // A stronger spell shortens gaps: 60 s at factor 2 becomes 30 s. The 0.01 floor avoids
             // dividing by zero.
-            return U(min, max) / Mathf.Max(0.01f, S.Factor);
+            return U(min, max) / Mathf.Max(0.01f, DayState.Factor);
         }
 
         internal static void Tick(float now)
@@ -390,15 +390,15 @@ namespace SignalInterference
                 {
                     // A flare cancels any pending start as well as active interference.
                     _startAt = -1f;
-                    if (S.Active) End("solar flare", true);
+                    if (DayState.Active) End("solar flare", true);
                 }
-                else if (_landed && !S.Active && _startAt < 0f && !_midDayUsed && Plugin.Enabled.Value)
+                else if (_landed && !DayState.Active && _startAt < 0f && !_midDayUsed && Plugin.Enabled.Value)
                 {
                     MidDayCheck(sor);
                 }
             }
 
-            if (!S.Active)
+            if (!DayState.Active)
             {
                 // _startAt is -1 when nothing is pending, so only a scheduled time passes this
                 // test.
@@ -430,13 +430,13 @@ namespace SignalInterference
             {
                 // Spells alternate calm and bad. The broadcast carries the new Factor to clients.
                 _spellBad = !_spellBad;
-                S.Factor = Mathf.Max(0.01f, _spellBad ? Plugin.BadFactor.Value : Plugin.CalmFactor.Value);
+                DayState.Factor = Mathf.Max(0.01f, _spellBad ? Plugin.BadFactor.Value : Plugin.CalmFactor.Value);
                 _spellEnd = now + URange(_spellBad ? ConfigEntryRange.Bad : ConfigEntryRange.Calm);
                 Effects.OnStateChanged(true);
                 Net.BroadcastState();
             }
 
-            if (S.Has(FlagGhosts) && S.R.GhostMax > 0f && now >= _nextGhost)
+            if (DayState.Has(FlagGhosts) && DayState.Rates.GhostMax > 0f && now >= _nextGhost)
             {
                 float quiet = Mathf.Max(0f, Plugin.GhostQuietSeconds.Value);
                 if (now - _lastRealTx < quiet || now - _lastRadioLine < quiet || Walkies.GhostPlaying)
@@ -448,25 +448,25 @@ namespace SignalInterference
                 else
                 {
                     // The interval is used up even when no walkie is on, so no ghost fires.
-                    _nextGhost = now + Interval(S.R.GhostMin, S.R.GhostMax);
+                    _nextGhost = now + Interval(DayState.Rates.GhostMin, DayState.Rates.GhostMax);
                     if (Walkies.AnyOn()) FireGhost();
                 }
             }
 
-            if (S.Has(FlagRadar) && S.R.RadarMax > 0f && now >= _nextRadar)
+            if (DayState.Has(FlagRadar) && DayState.Rates.RadarMax > 0f && now >= _nextRadar)
             {
-                _nextRadar = now + Interval(S.R.RadarMin, S.R.RadarMax);
+                _nextRadar = now + Interval(DayState.Rates.RadarMin, DayState.Rates.RadarMax);
                 // Freeze bursts last 2–6 s. Otherwise 1 to 3 glitches play, because the upper
                 // bound of Next is exclusive.
-                if (S.Has(FlagFreeze) && Rng.NextDouble() < S.R.FreezeShare)
+                if (DayState.Has(FlagFreeze) && Rng.NextDouble() < DayState.Rates.FreezeShare)
                     FireBurst(3, U(2f, 6f), 1);
                 else
                     FireBurst(2, 0f, Rng.Next(1, 4));
             }
 
-            if (S.Has(FlagFlicker) && S.R.FlickMax > 0f && now >= _nextFlicker)
+            if (DayState.Has(FlagFlicker) && DayState.Rates.FlickMax > 0f && now >= _nextFlicker)
             {
-                _nextFlicker = now + Interval(S.R.FlickMin, S.R.FlickMax);
+                _nextFlicker = now + Interval(DayState.Rates.FlickMin, DayState.Rates.FlickMax);
                 FireBurst(4, U(0.2f, 0.8f), 1);
             }
         }
@@ -523,13 +523,13 @@ namespace SignalInterference
             int chance = Mathf.RoundToInt(level == null ? 0f : ChanceFor(level, weather, out _));
             string landing = Odds.LandingPart(weather);
             // Nothing visible changed, so no broadcast is needed.
-            if (chance == S.ChancePercent && landing == S.Weather && S.HaveState) return;
+            if (chance == DayState.ChancePercent && landing == DayState.Weather && DayState.HaveState) return;
 
-            S.ChancePercent = chance;
-            S.Weather = landing;
-            S.HaveState = true;
-            S.ShowOrbit = Plugin.ShowChanceInOrbit.Value;
-            S.RevealModeValue = (int)Plugin.RevealInDayInfo.Value;
+            DayState.ChancePercent = chance;
+            DayState.Weather = landing;
+            DayState.HaveState = true;
+            DayState.ShowOrbit = Plugin.ShowChanceInOrbit.Value;
+            DayState.RevealModeValue = (int)Plugin.RevealInDayInfo.Value;
             DayInfo.Refresh();
             Net.BroadcastState();
         }
@@ -563,7 +563,7 @@ namespace SignalInterference
             // interference was running.
             _startAt = -1f;
             _forcedNext = 0;
-            if (!S.Active) return false;
+            if (!DayState.Active) return false;
             End("stopped from the testing menu", true);
             return true;
         }
@@ -572,29 +572,29 @@ namespace SignalInterference
         {
             float now = Time.realtimeSinceStartup;
             var lines = new List<string>();
-            lines.Add(S.Active
-                ? "Active: " + Odds.SeverityName(S.Severity) + " (" + (S.Source == SourceForced ? "forced" : S.Weather) + ")"
+            lines.Add(DayState.Active
+                ? "Active: " + Odds.SeverityName(DayState.Severity) + " (" + (DayState.Source == SourceForced ? "forced" : DayState.Weather) + ")"
                 : "Active: no");
             lines.Add("Roll: " + (string.IsNullOrEmpty(_rollInfo) ? "not rolled yet" : _rollInfo));
             // Shown only while a start is pending. The countdown rounds up, so 0.2 s shows as 1 s.
-            if (!S.Active && _startAt > 0f)
+            if (!DayState.Active && _startAt > 0f)
                 lines.Add("Starts in ~" + Mathf.CeilToInt(_startAt - now) + " s");
             if (_forcedNext > 0)
                 lines.Add("Forced for next landing: " + Odds.SeverityName(_forcedNext));
-            if (S.Active)
+            if (DayState.Active)
             {
-                lines.Add("Spell: " + (_spellBad ? "bad" : "calm") + " x" + S.Factor.ToString("0.##") + ", "
+                lines.Add("Spell: " + (_spellBad ? "bad" : "calm") + " x" + DayState.Factor.ToString("0.##") + ", "
                           + Mathf.Max(0, Mathf.CeilToInt(_spellEnd - now)) + " s left");
-                lines.Add(S.Has(FlagGhosts) && S.R.GhostMax > 0f
+                lines.Add(DayState.Has(FlagGhosts) && DayState.Rates.GhostMax > 0f
                     ? "Next ghost ~" + Mathf.Max(0, Mathf.CeilToInt(_nextGhost - now)) + " s"
                     : "Ghosts: off");
-                lines.Add(S.Has(FlagRadar) && S.R.RadarMax > 0f
+                lines.Add(DayState.Has(FlagRadar) && DayState.Rates.RadarMax > 0f
                     ? "Next map glitch ~" + Mathf.Max(0, Mathf.CeilToInt(_nextRadar - now)) + " s"
                     : "Map glitches: off");
-                lines.Add("Code fail " + Mathf.RoundToInt(S.R.CodeFail * 100f) + "%, translator garble "
-                          + Mathf.RoundToInt(S.R.TransCorrupt * 100f) + "% / lost " + Mathf.RoundToInt(S.R.TransLost * 100f) + "%"
-                          + (S.FailNext ? ", next code fails" : ""));
-                lines.Add("Revealed in Day Info: " + (S.Revealed ? "yes" : "no"));
+                lines.Add("Code fail " + Mathf.RoundToInt(DayState.Rates.CodeFail * 100f) + "%, translator garble "
+                          + Mathf.RoundToInt(DayState.Rates.TransCorrupt * 100f) + "% / lost " + Mathf.RoundToInt(DayState.Rates.TransLost * 100f) + "%"
+                          + (DayState.FailNext ? ", next code fails" : ""));
+                lines.Add("Revealed in Day Info: " + (DayState.Revealed ? "yes" : "no"));
             }
             lines.Add("Day after interference: " + (_yesterday
                 ? "yes (chance x" + Plugin.RepeatMultiplier.Value.ToString("0.##") + ")"

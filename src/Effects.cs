@@ -33,7 +33,7 @@ namespace SignalInterference
             // radio static is off.
             PushParams();
             float now = Time.realtimeSinceStartup;
-            if (S.Active && !wasActive)
+            if (DayState.Active && !wasActive)
             {
                 Reveal.NewDay();
                 ScheduleCrackle(now);
@@ -42,7 +42,7 @@ namespace SignalInterference
                 Voice.Recheck();
                 Voice.ScanWalkies();
             }
-            else if (!S.Active && wasActive)
+            else if (!DayState.Active && wasActive)
             {
                 StopAll();
             }
@@ -60,35 +60,35 @@ namespace SignalInterference
 
         internal static void PushParams()
         {
-            float f = S.Factor;
-            bool radio = S.Active && S.Has(Symptoms.RadioStatic);
-            float hiss = radio ? S.R.Hiss * f : 0f;
+            float f = DayState.Factor;
+            bool radio = DayState.Active && DayState.Has(Symptoms.RadioStatic);
+            float hiss = radio ? DayState.Rates.Hiss * f : 0f;
             RadioDsp.Hiss = hiss;
             // Rate per second is DropRate / 10 × factor. For example, DropRate 5 at factor 2 gives
             // 1 dropout per second.
-            float drop = radio ? S.R.DropRate / 10f * f : 0f;
+            float drop = radio ? DayState.Rates.DropRate / 10f * f : 0f;
             RadioDsp.DropPerSec = drop;
             // Min and max are copied even with radio off. Only the rates and VoiceEffects switch
             // the effect.
-            RadioDsp.DropMin = S.R.DropMin;
-            RadioDsp.DropMax = S.R.DropMax;
-            float garb = radio ? S.R.GarbRate / 10f * f : 0f;
+            RadioDsp.DropMin = DayState.Rates.DropMin;
+            RadioDsp.DropMax = DayState.Rates.DropMax;
+            float garb = radio ? DayState.Rates.GarbRate / 10f * f : 0f;
             RadioDsp.GarbPerSec = garb;
-            RadioDsp.GarbMin = S.R.GarbMin;
-            RadioDsp.GarbMax = S.R.GarbMax;
+            RadioDsp.GarbMin = DayState.Rates.GarbMin;
+            RadioDsp.GarbMax = DayState.Rates.GarbMax;
             RadioDsp.VoiceEffects = radio;
         }
 
         static void ScheduleCrackle(float now)
         {
-            if (!S.Active || !S.Has(Symptoms.WalkieRandom) || S.R.CrackMax <= 0f)
+            if (!DayState.Active || !DayState.Has(Symptoms.WalkieRandom) || DayState.Rates.CrackMax <= 0f)
             {
                 _nextCrackle = -1f;
                 return;
             }
             // A higher factor shortens the wait, and the 0.01 floor keeps a zero factor from
             // dividing by zero. For example, CrackMin 10, CrackMax 30 at factor 2 gives 5–15 s.
-            _nextCrackle = now + U(S.R.CrackMin, S.R.CrackMax) / Mathf.Max(0.01f, S.Factor);
+            _nextCrackle = now + U(DayState.Rates.CrackMin, DayState.Rates.CrackMax) / Mathf.Max(0.01f, DayState.Factor);
         }
 
         // --------------------------------------------------------------- tick
@@ -112,7 +112,7 @@ namespace SignalInterference
                 }
             }
 
-            if (!S.Active)
+            if (!DayState.Active)
             {
                 // Flare-only mode: keep the Mimic+ line set fresh from here.
                 if (FlareMode && now >= _nextScan)
@@ -148,13 +148,13 @@ namespace SignalInterference
 
         internal static void OnLightning()
         {
-            if (!S.Active || !S.Has(Symptoms.Lightning)) return;
+            if (!DayState.Active || !DayState.Has(Symptoms.Lightning)) return;
             float now = Time.realtimeSinceStartup;
             if (now - _lastLightning < 2f) return;   // lightning strobes; one spike covers it
             _lastLightning = now;
             InterferenceFilter.TriggerBurst(U(0.3f, 0.8f));
-            int crackled = S.Has(Symptoms.WalkieRandom) ? Walkies.Crackle(0.3f, 0.8f, 0.5f, 0.9f) : 0;
-            bool flashed = S.Has(Symptoms.MapNoise) && Radar.LocalFlash(U(0.3f, 0.8f));
+            int crackled = DayState.Has(Symptoms.WalkieRandom) ? Walkies.Crackle(0.3f, 0.8f, 0.5f, 0.9f) : 0;
+            bool flashed = DayState.Has(Symptoms.MapNoise) && Radar.LocalFlash(U(0.3f, 0.8f));
             if (crackled > 0 || flashed) Reveal.Symptom("lightning");
         }
     }

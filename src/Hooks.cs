@@ -41,13 +41,13 @@ namespace SignalInterference
             try
             {
                 Director.OnShipLeave();
-                if (S.Active && !S.IsHost)
+                if (DayState.Active && !DayState.IsHost)
                 {
                     // A client can still be marked active from the previous day until host sync arrives.
-                    bool wasActive = S.Active;
+                    bool wasActive = DayState.Active;
                     // This resets to the inactive defaults. Serial is bumped so anything comparing
                     // it sees a change, and OnStateChanged receives the previous value.
-                    S.Active = false; S.Severity = 0; S.Factor = 1f; S.Serial++;
+                    DayState.Active = false; DayState.Severity = 0; DayState.Factor = 1f; DayState.Serial++;
                     Effects.OnStateChanged(wasActive);
                 }
                 Effects.StopAll();
@@ -76,7 +76,7 @@ namespace SignalInterference
 
         internal static void AfterUpdatePlayerVoiceEffects()
         {
-            if (!S.Active) return;
+            if (!DayState.Active) return;
             try { Voice.Recheck(); }
             catch (Exception e) { Runner.Error("voice filters", e); }
         }
@@ -119,7 +119,7 @@ namespace SignalInterference
 
         internal static void AfterLightningStrike()
         {
-            if (!S.Active) return;
+            if (!DayState.Active) return;
             try { Effects.OnLightning(); }
             catch (Exception e) { Runner.Error("lightning", e); }
         }
@@ -131,26 +131,26 @@ namespace SignalInterference
         internal static bool BeforeBroadcastCode(Terminal __instance, string __0, ref bool ___broadcastedCodeThisFrame)
         {
             // FailNext forces one failure even when interference is off.
-            if (!S.Active && !S.FailNext) return true;
+            if (!DayState.Active && !DayState.FailNext) return true;
             try
             {
                 if (string.IsNullOrEmpty(__0)) return true;
                 StartOfRound sor = StartOfRound.Instance;
                 if (sor == null || sor.inShipPhase) return true;
 
-                bool forced = S.FailNext;
+                bool forced = DayState.FailNext;
                 if (!forced)
                 {
-                    if (!S.Has(256)) return true;
+                    if (!DayState.Has(256)) return true;
                     // "Last code makes it" guarantee: one failed attempt at a code lets a retry through.
-                    if (S.Has(4096) && _lastFailedCode == __0)
+                    if (DayState.Has(4096) && _lastFailedCode == __0)
                     {
                         _lastFailedCode = null;
                         return true;
                     }
                     // NextDouble is in [0,1), so a CodeFail of 0 never fails and 1 always does.
                     // With 0.25, about one attempt in four is blocked.
-                    if (CodeRng.NextDouble() >= S.R.CodeFail)
+                    if (CodeRng.NextDouble() >= DayState.Rates.CodeFail)
                     {
                         _lastFailedCode = null; // it got through, so the next identical attempt is a fresh failure roll
                         return true;
@@ -165,7 +165,7 @@ namespace SignalInterference
                 {
                     TerminalAccessibleObject t = all[i];
                     if (t == null || t.objectCode != __0) continue;
-                    switch ((CodeTargets)S.CodeTargetsValue)
+                    switch ((CodeTargets)DayState.CodeTargetsValue)
                     {
                         case CodeTargets.DoorsOnly: known = t.isBigDoor; break;
                         case CodeTargets.HazardsOnly: known = !t.isBigDoor; break;
@@ -175,10 +175,10 @@ namespace SignalInterference
                 if (!known) return true;
                 // The flag is set even though the original is skipped.
                 ___broadcastedCodeThisFrame = true;
-                // Remembered so that, with S.Has(4096), the next identical attempt passes.
+                // Remembered so that, with DayState.Has(4096), the next identical attempt passes.
                 _lastFailedCode = __0;
                 if (forced) Reveal.UsedFailNext();
-                if (S.Has(2048) && Sounds.Short != null && __instance != null && __instance.terminalAudio != null)
+                if (DayState.Has(2048) && Sounds.Short != null && __instance != null && __instance.terminalAudio != null)
                     __instance.terminalAudio.PlayOneShot(Sounds.Short, 0.7f);
                 Plugin.Log.LogInfo("Code " + __0 + " didn't get through (signal interference).");
                 Reveal.Symptom("failed code");
@@ -195,17 +195,17 @@ namespace SignalInterference
         internal static bool BeforeSignalTranslatorMessage(HUDManager __instance, ref string __0, int __1,
             SignalTranslator __2, ref IEnumerator __result)
         {
-            if (!S.Active) return true;
+            if (!DayState.Active) return true;
             try
             {
-                if (!S.Has(128) || string.IsNullOrEmpty(__0)) return true;
+                if (!DayState.Has(128) || string.IsNullOrEmpty(__0)) return true;
                 StartOfRound sor = StartOfRound.Instance;
                 if (sor == null) return true;
                 // Seeded from the message index and map seed, so clients with the same seed make
                 // the same choice. With __1 = 2 and seed 100, the seed is 2*7919+100+20897 =
                 // 36835.
                 System.Random vanilla = new System.Random(__1 * 7919 + sor.randomMapSeed + 20897);
-                if (vanilla.NextDouble() < S.R.TransLost)
+                if (vanilla.NextDouble() < DayState.Rates.TransLost)
                 {
                     // The original coroutine is replaced by this one, so no text is shown.
                     __result = LostMessage(__instance, __2);
@@ -214,7 +214,7 @@ namespace SignalInterference
                     return false;
                 }
 
-                float corrupt = S.R.TransCorrupt;
+                float corrupt = DayState.Rates.TransCorrupt;
                 if (corrupt <= 0f) return true;
                 char[] chars = __0.ToCharArray();
                 bool changed = false;

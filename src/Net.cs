@@ -121,27 +121,27 @@ namespace SignalInterference
             if (nm == null || nm.CustomMessagingManager == null) return;
 
             // Positional layout — keep in step with OnState.
-            S.R.Write(RateBuf);
+            DayState.Rates.Write(RateBuf);
             // The writer does not grow past 512 bytes. The fixed fields and 19 floats take 121
             // bytes, and the rest is room for the weather string.
             using (var w = new FastBufferWriter(512, Allocator.Temp))
             {
                 byte v = Version;
                 w.WriteValueSafe(in v);
-                w.WriteValueSafe(in S.Active);
-                w.WriteValueSafe(in S.Severity);
-                w.WriteValueSafe(in S.Factor);
-                w.WriteValueSafe(in S.Source);
-                w.WriteValueSafe(in S.DaySeed);
-                w.WriteValueSafe(in S.Revealed);
-                w.WriteValueSafe(in S.FailNext);
-                w.WriteValueSafe(in S.ChancePercent);
-                w.WriteValueSafe(S.Weather ?? "");
-                w.WriteValueSafe(in S.Flags);
-                w.WriteValueSafe(in S.RevealModeValue);
-                w.WriteValueSafe(in S.ShowOrbit);
-                w.WriteValueSafe(in S.CodeTargetsValue);
-                w.WriteValueSafe(in S.NoiseStyleValue);
+                w.WriteValueSafe(in DayState.Active);
+                w.WriteValueSafe(in DayState.Severity);
+                w.WriteValueSafe(in DayState.Factor);
+                w.WriteValueSafe(in DayState.Source);
+                w.WriteValueSafe(in DayState.DaySeed);
+                w.WriteValueSafe(in DayState.Revealed);
+                w.WriteValueSafe(in DayState.FailNext);
+                w.WriteValueSafe(in DayState.ChancePercent);
+                w.WriteValueSafe(DayState.Weather ?? "");
+                w.WriteValueSafe(in DayState.Flags);
+                w.WriteValueSafe(in DayState.RevealModeValue);
+                w.WriteValueSafe(in DayState.ShowOrbit);
+                w.WriteValueSafe(in DayState.CodeTargetsValue);
+                w.WriteValueSafe(in DayState.NoiseStyleValue);
                 int n = Rates.Count;
                 // The count is sent so the reader can cope with a different number of rates.
                 w.WriteValueSafe(in n);
@@ -186,8 +186,8 @@ namespace SignalInterference
                 var factors = new float[Math.Max(Rates.Count, Math.Min(n, 64))];
                 for (int i = 0; i < n && i < 64; i++) { r.ReadValueSafe(out float f); factors[i] = f; }
 
-                bool wasActive = S.Active;
-                S.ApplyFromHost(active, severity, factor, source, seed, revealed, failNext, chance, weather,
+                bool wasActive = DayState.Active;
+                DayState.ApplyFromHost(active, severity, factor, source, seed, revealed, failNext, chance, weather,
                                 flags, revealModeValue, showOrbit, codeTargets, noiseStyle, factors);
                 if (active != wasActive) Plugin.Log.LogInfo(active ? $"Host: signal interference started ({Odds.SeverityName(severity)})." : "Host: signal interference ended.");
             }
@@ -273,7 +273,7 @@ namespace SignalInterference
                     case ReportFailNextUsed:
                         // This only rebroadcasts when the flag was still set. If several clients
                         // report the one-shot, that causes a single broadcast.
-                        if (S.FailNext) { S.FailNext = false; BroadcastState(); } // a client used the one-shot
+                        if (DayState.FailNext) { DayState.FailNext = false; BroadcastState(); } // a client used the one-shot
                         break;
                 }
             }

@@ -14,8 +14,8 @@ namespace SignalInterference
         {
             // Clients never reveal on their own. Only the host flips Revealed, so both sides show
             // the same state.
-            if (!S.Active || S.Revealed || S.RevealModeValue != (int)RevealMode.AfterFirstSymptom) return;
-            if (S.IsHost) { HostReveal(what); return; }
+            if (!DayState.Active || DayState.Revealed || DayState.RevealModeValue != (int)RevealMode.AfterFirstSymptom) return;
+            if (DayState.IsHost) { HostReveal(what); return; }
             // A client reports at most once per day. NewDay clears the flag so the next day can
             // report again.
             if (!_reportedThisDay)
@@ -29,10 +29,10 @@ namespace SignalInterference
         {
             // This guard makes repeated reports, from several clients or several symptoms,
             // harmless no-ops.
-            if (!S.Active || S.Revealed) return;
+            if (!DayState.Active || DayState.Revealed) return;
             // Set before Refresh and BroadcastState so the local line and the synced state both
             // carry the reveal.
-            S.Revealed = true;
+            DayState.Revealed = true;
             Plugin.Log.LogInfo("First symptom (" + what + "): Day Info now shows the radio line on both PCs.");
             DayInfo.Refresh();
             Net.BroadcastState();
@@ -42,8 +42,8 @@ namespace SignalInterference
         {
             // The host owns FailNext and pushes the change. A client clears it locally and tells
             // the host to clear its copy.
-            if (S.IsHost) { S.FailNext = false; Net.BroadcastState(); return; }
-            S.FailNext = false;
+            if (DayState.IsHost) { DayState.FailNext = false; Net.BroadcastState(); return; }
+            DayState.FailNext = false;
             Net.SendReport(ReportKind.UsedNextFail);
         }
     }
@@ -56,18 +56,18 @@ namespace SignalInterference
             // No StartOfRound counts as orbit, so only the chance line can appear before a round
             // exists.
             bool orbit = sor == null || sor.inShipPhase;
-            InterferenceState.Active = S.Active;
-            InterferenceState.Severity = S.Severity;
-            InterferenceState.Revealed = S.Revealed;
-            InterferenceState.Weather = S.Weather ?? "";
-            InterferenceState.ChancePercent = S.ChancePercent;
+            InterferenceState.Active = DayState.Active;
+            InterferenceState.Severity = DayState.Severity;
+            InterferenceState.Revealed = DayState.Revealed;
+            InterferenceState.Weather = DayState.Weather ?? "";
+            InterferenceState.ChancePercent = DayState.ChancePercent;
             // The moon line needs active interference and a mode other than Never. It also needs a
             // reveal, unless the mode is OnLanding.
-            bool short1 = S.Active && S.RevealModeValue != (int)RevealMode.Never
-                          && (S.Revealed || S.RevealModeValue == (int)RevealMode.OnLanding);
-            InterferenceState.ShortLine = (!orbit && short1) ? Odds.MoonLine(S.Severity) : null;
-            InterferenceState.OrbitLine = (orbit && S.HaveState && S.ShowOrbit)
-                ? Odds.OrbitLine(S.ChancePercent, S.Weather) : null;
+            bool short1 = DayState.Active && DayState.RevealModeValue != (int)RevealMode.Never
+                          && (DayState.Revealed || DayState.RevealModeValue == (int)RevealMode.OnLanding);
+            InterferenceState.ShortLine = (!orbit && short1) ? Odds.MoonLine(DayState.Severity) : null;
+            InterferenceState.OrbitLine = (orbit && DayState.HaveState && DayState.ShowOrbit)
+                ? Odds.OrbitLine(DayState.ChancePercent, DayState.Weather) : null;
         }
     }
 

@@ -63,7 +63,7 @@ namespace SignalInterference
             try
             {
                 // A Mimic+ radio line that starts playing is handled like a real call.
-                if (S.Active || Effects.FlareMode)
+                if (DayState.Active || Effects.FlareMode)
                 {
                     bool playing = MimicLink.Playing();
                     // This only fires on the frame a line starts playing, not on every frame while
@@ -71,7 +71,7 @@ namespace SignalInterference
                     if (playing && !_wasMimicPlaying)
                     {
                         Voice.ScanWalkies();
-                        if (S.IsHost)
+                        if (DayState.IsHost)
                         {
                             Director.MarkRadioLine();
                         }
@@ -113,7 +113,7 @@ namespace SignalInterference
                 }
                 _inGame = true;
                 Net.EnsureRegistered();
-                if (S.IsHost)
+                if (DayState.IsHost)
                 {
                     Director.Tick(now);
                 }
@@ -146,9 +146,9 @@ namespace SignalInterference
             _wasOrbit = true;
             Net.Forget();
             Director.OnSessionEnd();
-            S.Reset();
+            DayState.Reset();
             Voice.Clear();
-            // This is refreshed last, so it reads the state after S.Reset has cleared it.
+            // This is refreshed last, so it reads the state after DayState.Reset has cleared it.
             DayInfo.Refresh();
         }
     }

@@ -34,7 +34,7 @@ namespace SignalInterference
             var round = StartOfRound.Instance;
             if (round == null || round.allPlayerScripts == null) return;
 
-            bool radio = S.Active && S.Has(Symptoms.RadioStatic);
+            bool radio = DayState.Active && DayState.Has(Symptoms.RadioStatic);
             foreach (var p in round.allPlayerScripts)
             {
                 if (p == null) continue;
@@ -65,7 +65,7 @@ namespace SignalInterference
                 }
             }
 
-            bool walkies = S.Active && S.Has(Symptoms.WalkieStatic);
+            bool walkies = DayState.Active && DayState.Has(Symptoms.WalkieStatic);
             var all = WalkieTalkie.allWalkieTalkies;
             if (all == null) return;
             for (int i = 0; i < all.Count; i++)
@@ -102,7 +102,7 @@ namespace SignalInterference
             foreach (var kv in VoiceSources)
                 if (kv.Value.F != null) kv.Value.F.SetOn(false);
             VoiceSources.Clear();
-            if (S.Active) Recheck();
+            if (DayState.Active) Recheck();
         }
 
         internal static void AllOff()
@@ -130,9 +130,9 @@ namespace SignalInterference
 
         internal static void ScanWalkies()
         {
-            bool mine = S.Active && S.Has(Symptoms.RadioLines);
+            bool mine = DayState.Active && DayState.Has(Symptoms.RadioLines);
             // Flare day: the same strays feed LethalElements' radio distortion while no call is on.
-            bool flare = Effects.FlareMode && !S.Active;
+            bool flare = Effects.FlareMode && !DayState.Active;
             // With neither radio lines in a call nor a flare day, there is nothing to scan.
             if (!mine && !flare) return;
             var all = WalkieTalkie.allWalkieTalkies;
@@ -157,7 +157,7 @@ namespace SignalInterference
                     if (!flare)
                     {
                         var f = src.GetComponent<InterferenceFilter>();
-                        if (f != null) { f.SetOn(S.Has(Symptoms.RadioStatic)); GateHeld(w, src); continue; }
+                        if (f != null) { f.SetOn(DayState.Has(Symptoms.RadioStatic)); GateHeld(w, src); continue; }
                     }
                     else if (FlareAttached.Contains(src)) continue;
                     // A line must be playing or carry the "mp_radio" name prefix, compared
@@ -175,16 +175,16 @@ namespace SignalInterference
             if (src == null) return false;
             // With no call on a flare day, each source goes to FlareLink once. Repeats return true
             // without attaching again.
-            if (Effects.FlareMode && !S.Active)
+            if (Effects.FlareMode && !DayState.Active)
             {
                 if (FlareAttached.Contains(src)) return true;
                 FlareAttached.Add(src);
                 return FlareLink.Attach(src);
             }
             // No call and no flare: reports success without attaching anything.
-            if (!S.Active) return true;
+            if (!DayState.Active) return true;
             var f = InterferenceFilter.GetOrAdd(src);
-            if (f != null) f.SetOn(S.Has(Symptoms.RadioStatic));
+            if (f != null) f.SetOn(DayState.Has(Symptoms.RadioStatic));
             // Radio.Attach passes no parent, so it is looked up from the hierarchy.
             if (parent == null) parent = src.GetComponentInParent<WalkieTalkie>();
             if (parent != null) GateHeld(parent, src);
@@ -195,7 +195,7 @@ namespace SignalInterference
         // Held-walkie-only days: any radio line not on a held walkie goes quiet.
         static void GateHeld(WalkieTalkie w, AudioSource src)
         {
-            if (!S.Active || !S.Has(Symptoms.WalkiesOnly) || w == null || src == null) return;
+            if (!DayState.Active || !DayState.Has(Symptoms.WalkiesOnly) || w == null || src == null) return;
             // Only a walkie nobody holds is muted, and a line muted here is unmuted once its walkie
             // is held. A source that was already muted is not recorded, so AllOff leaves it muted.
             if (w.playerHeldBy == null && !src.mute) { src.mute = true; Muted.Add(src); }

@@ -152,7 +152,7 @@ namespace SignalInterference
             if (f != null)
             {
                 f.Mode = mode;
-                f.SetOn(S.Active);
+                f.SetOn(DayState.Active);
             }
             src.Play();
             // Looped sources are never scheduled here, and a stop still pending for the source is
@@ -291,7 +291,7 @@ namespace SignalInterference
             yield return new WaitForSecondsRealtime(0.12f);
             int mode = voiceLayer ? 3 : 2;
             // In this case, walkies that nobody holds get no static.
-            bool soloed = S.Has(1024) || !S.Active;
+            bool soloed = DayState.Has(1024) || !DayState.Active;
             PlayerControllerB listener = Listener();
             WalkieTalkie listenerWalkie = null;
             // The listener's own walkie is skipped in the positional loop and plays through the 2D

@@ -132,7 +132,7 @@ namespace SignalInterference.Tests
             string garbled = _game.Do("translate HELLO THERE");
             Assert.StartsWith("Signal translator: H", garbled);
             Assert.NotEqual("Signal translator: HELLO THERE", garbled);
-            S.R.TransLost = 1f;
+            DayState.Rates.TransLost = 1f;
             Assert.Equal("Signal translator: (lost: only static)", _game.Do("translate HELLO THERE"));
         }
 

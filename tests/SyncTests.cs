@@ -88,8 +88,8 @@ namespace SignalInterference.Tests
                 client.Until("show", "Severity=3", HostFrame);
                 Assert.Null(InterferenceState.ShortLine);
                 client.Ask("code a1");
-                HostUntil(() => !S.FailNext);
-                Assert.False(S.FailNext);
+                HostUntil(() => !DayState.FailNext);
+                Assert.False(DayState.FailNext);
                 Assert.Equal("Radio: signal breaking up today", InterferenceState.ShortLine);
                 Assert.Contains("Day Info: Radio: signal breaking up today", client.Until("show", "breaking up", HostFrame));
             }

@@ -5,7 +5,7 @@ namespace SignalInterference
     // Shared states, read by the patches. Written by the host's own director or, on
     // clients, from the message. Every flag keeps the value the host has; clients use it
     // rather than their own config.
-    internal static class S
+    internal static class DayState
     {
         /// <summary>
         /// Each flag is its own power of two, so they combine with OR into Flags and are tested
@@ -40,7 +40,7 @@ namespace SignalInterference
         internal static bool ShowOrbit;
         internal static int CodeTargetsValue;
         internal static int NoiseStyleValue;
-        internal static readonly Rates R = new Rates();
+        internal static readonly Rates Rates = new Rates();
 
         // Bumps when the day's facts change so the screen pieces know when to rebuild.
         internal static int Serial;
@@ -82,7 +82,7 @@ namespace SignalInterference
             ChancePercent = 0;
             Weather = "";
             HaveState = false;
-            R.Clear();
+            Rates.Clear();
             // Resetting a state that was already inactive leaves Serial alone, so nothing rebuilds
             // for no reason.
             if (was)
@@ -124,7 +124,7 @@ namespace SignalInterference
             // The rest of the message is still applied.
             if (rates != null && rates.Length >= 19)
             {
-                R.Read(rates);
+                Rates.Read(rates);
             }
             HaveState = true;
             Effects.OnStateChanged(was);
@@ -136,12 +136,12 @@ namespace SignalInterference
     /// </summary>
     internal static class Symptoms
     {
-        internal const int RadioStatic = S.F_Voice;
-        internal const int WalkieStatic = S.F_Relayed;
-        internal const int RadioLines = S.F_ChildScan;
-        internal const int WalkieRandom = S.F_Crackle;
-        internal const int MapNoise = S.F_Radar;
-        internal const int Lightning = S.F_Lightning;
-        internal const int WalkiesOnly = S.F_HeldOnly;
+        internal const int RadioStatic = DayState.F_Voice;
+        internal const int WalkieStatic = DayState.F_Relayed;
+        internal const int RadioLines = DayState.F_ChildScan;
+        internal const int WalkieRandom = DayState.F_Crackle;
+        internal const int MapNoise = DayState.F_Radar;
+        internal const int Lightning = DayState.F_Lightning;
+        internal const int WalkiesOnly = DayState.F_HeldOnly;
     }
 }
