@@ -122,7 +122,7 @@ namespace SignalInterference
             NoiseStyleValue = noiseStyle;
             // A null array or one with fewer than 19 values leaves the previous rates in place.
             // The rest of the message is still applied.
-            if (rates != null && rates.Length >= 19)
+            if (rates != null && rates.Length >= Rates.Count)
             {
                 Rates.Read(rates);
             }

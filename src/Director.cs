@@ -459,15 +459,15 @@ namespace SignalInterference
                 // Freeze bursts last 2–6 s. Otherwise 1 to 3 glitches play, because the upper
                 // bound of Next is exclusive.
                 if (DayState.Has(FlagFreeze) && Rng.NextDouble() < DayState.Rates.FreezeShare)
-                    FireBurst(3, U(2f, 6f), 1);
+                    FireBurst(Bursts.MapFreeze, U(2f, 6f), 1);
                 else
-                    FireBurst(2, 0f, Rng.Next(1, 4));
+                    FireBurst(Bursts.MapNoise, 0f, Rng.Next(1, 4));
             }
 
             if (DayState.Has(FlagFlicker) && DayState.Rates.FlickMax > 0f && now >= _nextFlicker)
             {
                 _nextFlicker = now + Interval(DayState.Rates.FlickMin, DayState.Rates.FlickMax);
-                FireBurst(4, U(0.2f, 0.8f), 1);
+                FireBurst(Bursts.Flicker, U(0.2f, 0.8f), 1);
             }
         }
 
@@ -475,7 +475,7 @@ namespace SignalInterference
         {
             bool voice = Rng.NextDouble() < Mathf.Clamp01(Plugin.GhostVoiceShare.Value);
             // Count 1 selects a voice ghost, and 0 selects plain noise.
-            FireBurst(1, U(0.8f, 3f), voice ? 1 : 0);
+            FireBurst(Bursts.Ghost, U(0.8f, 3f), voice ? 1 : 0);
         }
 
         internal static void FireBurst(int kind, float duration, int count)

@@ -141,9 +141,9 @@ namespace SignalInterference
                 bool forced = DayState.FailNext;
                 if (!forced)
                 {
-                    if (!DayState.Has(256)) return true;
+                    if (!DayState.Has(DayState.F_CodeFail)) return true;
                     // "Last code makes it" guarantee: one failed attempt at a code lets a retry through.
-                    if (DayState.Has(4096) && _lastFailedCode == __0)
+                    if (DayState.Has(DayState.F_NeverTwice) && _lastFailedCode == __0)
                     {
                         _lastFailedCode = null;
                         return true;
@@ -175,10 +175,10 @@ namespace SignalInterference
                 if (!known) return true;
                 // The flag is set even though the original is skipped.
                 ___broadcastedCodeThisFrame = true;
-                // Remembered so that, with DayState.Has(4096), the next identical attempt passes.
+                // Remembered so that, with NeverFailTwiceInARow on, the next identical attempt passes.
                 _lastFailedCode = __0;
                 if (forced) Reveal.UsedFailNext();
-                if (DayState.Has(2048) && Sounds.Short != null && __instance != null && __instance.terminalAudio != null)
+                if (DayState.Has(DayState.F_CodeCrackle) && Sounds.Short != null && __instance != null && __instance.terminalAudio != null)
                     __instance.terminalAudio.PlayOneShot(Sounds.Short, 0.7f);
                 Plugin.Log.LogInfo("Code " + __0 + " didn't get through (signal interference).");
                 Reveal.Symptom("failed code");
@@ -198,7 +198,7 @@ namespace SignalInterference
             if (!DayState.Active) return true;
             try
             {
-                if (!DayState.Has(128) || string.IsNullOrEmpty(__0)) return true;
+                if (!DayState.Has(DayState.F_Translator) || string.IsNullOrEmpty(__0)) return true;
                 StartOfRound sor = StartOfRound.Instance;
                 if (sor == null) return true;
                 // Seeded from the message index and map seed, so clients with the same seed make

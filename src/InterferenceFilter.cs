@@ -254,8 +254,8 @@ namespace SignalInterference
             float hiss = Hiss * (mode == ModeStatic || staticMixed ? 0.5f : 1f);
             // The thresholds give a per-frame pop chance of 4/sr, about 4 pops per second, or 40
             // per second during a burst.
-            uint pops = (uint)(4.0 / _sr * 4294967295.0);
-            uint bpops = (uint)(40.0 / _sr * 4294967295.0);
+            uint pops = (uint)(4.0 / _sr * uint.MaxValue);
+            uint bpops = (uint)(40.0 / _sr * uint.MaxValue);
             float ppk = staticMixed ? 1.8f : 1.4f;
 
             // Hot locals.

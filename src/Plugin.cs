@@ -152,8 +152,7 @@ namespace SignalInterference
 
             // Following this description, a combined Stormy and Rainy day gives 30 + 6 / 2 = 33
             // percent.
-            WeatherPercents = Config.Bind("Odds", "WeatherPercents",
-                "stormy:30, auroraborealis:20, eclipsed:8, blackout:10, blizzard:10, blackfog:8, rainy:6, dustclouds:6, foggy:5, toxicsmog:5, flooded:4, snowfall:4, heatwave:4, cloudy:3, none:2, solarflare:0, eclipsedflare:0",
+            WeatherPercents = Config.Bind("Odds", "WeatherPercents", Odds.DefaultWeatherPercents,
                 "Chance per landing by weather, as name:percent pairs. Names are lower case without spaces (\"Black Fog\" = blackfog). Combined weathers use the highest part plus half the second highest. Progressing weathers (\"None > Stormy\") use the part before '>' at landing, and roll once more mid-day when the weather changes. Host's value is used.");
             UnknownWeatherPercent = Config.Bind("Odds", "UnknownWeatherPercent", 3f,
                 "Percent for a weather not in WeatherPercents.");

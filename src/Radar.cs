@@ -123,9 +123,9 @@ namespace SignalInterference
 
         private static bool UseOverlay(ManualCameraRenderer m)
         {
-            // Style 2 always uses drawn static. In AfterUpdate, style 1 never draws it, so with
-            // style 1 and no overlay, a flash shows nothing.
-            if (DayState.NoiseStyleValue == 2) return false;
+            // Static always uses drawn static. In AfterUpdate, LostSignal never draws it, so with
+            // LostSignal and no overlay, a flash shows nothing.
+            if (DayState.NoiseStyleValue == (int)NoiseStyle.Static) return false;
             if (m.LostSignalUI != null) return true;
             if (!_loggedNoUI)
             {
@@ -172,7 +172,7 @@ namespace SignalInterference
             if (map == null || m != map) return;
             float now = Time.realtimeSinceStartup;
             bool frozen = now < _freezeUntil;
-            bool staticFlash = InFlash(now) && !UseOverlay(m) && DayState.NoiseStyleValue != 1;
+            bool staticFlash = InFlash(now) && !UseOverlay(m) && DayState.NoiseStyleValue != (int)NoiseStyle.LostSignal;
             // The camera is disabled on every frame of the effect, and _camForced records that it
             // was turned off here, so it is only re-enabled here in that case.
             if ((frozen || staticFlash) && m.cam != null)

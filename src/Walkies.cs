@@ -128,8 +128,8 @@ namespace SignalInterference
             src.playOnAwake = false;
             src.loop = false;
             src.clip = Sounds.Static;
-            // Mode 2 is only the initial mode; PlayStatic sets the mode on every play.
-            InterferenceFilter.GetOrAdd(src, 2);
+            // ModeStatic is only the initial mode; PlayStatic sets the mode on every play.
+            InterferenceFilter.GetOrAdd(src, InterferenceFilter.ModeStatic);
             StaticSources[w] = src;
             Ours.Add(src);
             return src;
@@ -223,7 +223,7 @@ namespace SignalInterference
                 AudioSource src = StaticSource(w);
                 if (src.isPlaying) continue;
                 float baseVol = w.thisAudio != null ? w.thisAudio.volume : 1f;
-                PlayStatic(src, baseVol * Effects.U(minVol, maxVol), len, false, Effects.LocalRng, 2);
+                PlayStatic(src, baseVol * Effects.U(minVol, maxVol), len, false, Effects.LocalRng, InterferenceFilter.ModeStatic);
                 n++;
             }
             return n;
@@ -289,9 +289,9 @@ namespace SignalInterference
             InterferenceFilter.TriggerBurst(0.3f + (float)r.NextDouble() * 0.5f);
             // This is the short gap between the click-on and the carrier arriving.
             yield return new WaitForSecondsRealtime(0.12f);
-            int mode = voiceLayer ? 3 : 2;
+            int mode = voiceLayer ? InterferenceFilter.ModeStaticVoice : InterferenceFilter.ModeStatic;
             // In this case, walkies that nobody holds get no static.
-            bool soloed = DayState.Has(1024) || !DayState.Active;
+            bool soloed = DayState.Has(DayState.F_HeldOnly) || !DayState.Active;
             PlayerControllerB listener = Listener();
             WalkieTalkie listenerWalkie = null;
             // The listener's own walkie is skipped in the positional loop and plays through the 2D
@@ -376,7 +376,7 @@ namespace SignalInterference
                 AudioHighPassFilter hp = go.AddComponent<AudioHighPassFilter>();
                 hp.cutoffFrequency = 1500f;
                 hp.highpassResonanceQ = 1f;
-                _f2D = InterferenceFilter.GetOrAdd(_src2D, 2);
+                _f2D = InterferenceFilter.GetOrAdd(_src2D, InterferenceFilter.ModeStatic);
             }
             StartOfRound sor = StartOfRound.Instance;
             SoundManager sm = SoundManager.Instance;
