@@ -204,8 +204,8 @@ namespace SignalInterference
                 // Seeded from the message index and map seed, so clients with the same seed make
                 // the same choice. With __1 = 2 and seed 100, the seed is 2*7919+100+20897 =
                 // 36835.
-                System.Random vanilla = new System.Random(__1 * 7919 + sor.randomMapSeed + 20897);
-                if (vanilla.NextDouble() < DayState.Rates.TransLost)
+                System.Random seeded = new System.Random(__1 * 7919 + sor.randomMapSeed + 20897);
+                if (seeded.NextDouble() < DayState.Rates.TransLost)
                 {
                     // The original coroutine is replaced by this one, so no text is shown.
                     __result = LostMessage(__instance, __2);
@@ -221,10 +221,10 @@ namespace SignalInterference
                 // Starting at 1 keeps the first character intact.
                 for (int i = 1; i < chars.Length; i++)
                 {
-                    if (vanilla.NextDouble() >= corrupt) continue;
+                    if (seeded.NextDouble() >= corrupt) continue;
                     // The upper bound is exclusive, so characters run from 33 to 126: printable
                     // ASCII without space.
-                    chars[i] = (char)vanilla.Next(33, 127);
+                    chars[i] = (char)seeded.Next(33, 127);
                     changed = true;
                 }
                 if (changed)

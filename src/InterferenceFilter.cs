@@ -256,7 +256,7 @@ namespace SignalInterference
             // per second during a burst.
             uint pops = (uint)(4.0 / _sr * uint.MaxValue);
             uint bpops = (uint)(40.0 / _sr * uint.MaxValue);
-            float ppk = staticMixed ? 1.8f : 1.4f;
+            float peak = staticMixed ? 1.8f : 1.4f;
 
             // Hot locals.
             float kA = _kA, kB = _kB, popDecay = _popDecay, rampStep = _rampStep;
@@ -323,7 +323,7 @@ namespace SignalInterference
                         if (staticMixed && chopOn) ringInc = TwoPi * (30f + (r2 >> 4 & 0xFFFFu) * (50f / 65536f)) / sr;
                     }
                     // "Off" segments keep 6% of the peak gain.
-                    mod = Mathf.Sin(phase) * (chopOn ? ppk : ppk * 0.06f);
+                    mod = Mathf.Sin(phase) * (chopOn ? peak : peak * 0.06f);
                     // The latch refreshes when holdCount wraps to 0, once every holdN frames.
                     if (++holdCount >= holdN) holdCount = 0;
                 }
@@ -483,12 +483,12 @@ namespace SignalInterference
             _init = true;
             try
             {
-                var p = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+                var statics = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
                 var inst = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
                 Type flare = QuietTypes.Find("VoxxWeatherPlugin.Weathers.SolarFlareWeather");
                 if (flare != null)
                 {
-                    _instance = flare.GetProperty("Instance", p);
+                    _instance = flare.GetProperty("Instance", statics);
                     _isActive = flare.GetProperty("IsActive", inst);
                 }
                 Type wm = QuietTypes.Find("VoxxWeatherPlugin.Behaviours.WalkieDistortionManager");
@@ -496,11 +496,11 @@ namespace SignalInterference
                 {
                     // Exact parameter types are used so overloads with other signatures are not
                     // picked.
-                    _getOrAdd = wm.GetMethod("GetOrAddFilter", p, null, new[] { typeof(AudioSource) }, null);
+                    _getOrAdd = wm.GetMethod("GetOrAddFilter", statics, null, new[] { typeof(AudioSource) }, null);
                     Type ft = _getOrAdd != null ? _getOrAdd.ReturnType : null;
                     // Looked up by the filter type that GetOrAddFilter returns.
-                    if (ft != null) _enable = wm.GetMethod("EnableVoiceChatDistortion", p, null, new[] { ft }, null);
-                    _clear = wm.GetMethod("ClearFilterCache", p, null, new[] { typeof(AudioSource) }, null);
+                    if (ft != null) _enable = wm.GetMethod("EnableVoiceChatDistortion", statics, null, new[] { ft }, null);
+                    _clear = wm.GetMethod("ClearFilterCache", statics, null, new[] { typeof(AudioSource) }, null);
                 }
                 if (flare != null && (_instance == null || _isActive == null))
                     Plugin.Log.LogWarning("LethalElements found but SolarFlareWeather.Instance/IsActive is missing; flare days aren't detected.");

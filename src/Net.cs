@@ -183,12 +183,12 @@ namespace SignalInterference
                 // Short lists are padded with zeros up to Rates.Count, and long lists are capped
                 // at 64. For example, n = 10 gives a 19-slot array whose last 9 slots are 0.
                 // Floats past 64 are left unread, and nothing follows them.
-                var factors = new float[Math.Max(Rates.Count, Math.Min(n, 64))];
-                for (int i = 0; i < n && i < 64; i++) { r.ReadValueSafe(out float f); factors[i] = f; }
+                var rates = new float[Math.Max(Rates.Count, Math.Min(n, 64))];
+                for (int i = 0; i < n && i < 64; i++) { r.ReadValueSafe(out float f); rates[i] = f; }
 
                 bool wasActive = DayState.Active;
                 DayState.ApplyFromHost(active, severity, factor, source, seed, revealed, failNext, chance, weather,
-                                flags, revealModeValue, showOrbit, codeTargets, noiseStyle, factors);
+                                flags, revealModeValue, showOrbit, codeTargets, noiseStyle, rates);
                 if (active != wasActive) Plugin.Log.LogInfo(active ? $"Host: signal interference started ({Odds.SeverityName(severity)})." : "Host: signal interference ended.");
             }
             catch (Exception e) { Plugin.Log.LogWarning($"Bad state message: {e.Message}"); }

@@ -63,9 +63,9 @@ namespace SignalInterference
             InterferenceState.ChancePercent = DayState.ChancePercent;
             // The moon line needs active interference and a mode other than Never. It also needs a
             // reveal, unless the mode is OnLanding.
-            bool short1 = DayState.Active && DayState.RevealModeValue != (int)RevealMode.Never
+            bool showMoonLine = DayState.Active && DayState.RevealModeValue != (int)RevealMode.Never
                           && (DayState.Revealed || DayState.RevealModeValue == (int)RevealMode.OnLanding);
-            InterferenceState.ShortLine = (!orbit && short1) ? Odds.MoonLine(DayState.Severity) : null;
+            InterferenceState.ShortLine = (!orbit && showMoonLine) ? Odds.MoonLine(DayState.Severity) : null;
             InterferenceState.OrbitLine = (orbit && DayState.HaveState && DayState.ShowOrbit)
                 ? Odds.OrbitLine(DayState.ChancePercent, DayState.Weather) : null;
         }

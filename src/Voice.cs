@@ -21,8 +21,8 @@ namespace SignalInterference
 
         private sealed class Entry
         {
-            public InterferenceFilter F;
-            public AudioHighPassFilter H;
+            public InterferenceFilter Filter;
+            public AudioHighPassFilter HighPass;
         }
 
         static bool _loggedComponents;
@@ -47,21 +47,21 @@ namespace SignalInterference
                 if (!VoiceSources.TryGetValue(src, out var e))
                 {
                     if (!radio) continue;
-                    var hg = src.GetComponent<AudioHighPassFilter>();
-                    if (hg == null || !hg.enabled) continue;
-                    e = new Entry { H = hg, F = InterferenceFilter.GetOrAdd(src) };
+                    var hp = src.GetComponent<AudioHighPassFilter>();
+                    if (hp == null || !hp.enabled) continue;
+                    e = new Entry { HighPass = hp, Filter = InterferenceFilter.GetOrAdd(src) };
                     VoiceSources[src] = e;
                     LogComponentsOnce(src);
                 }
 
                 // Dead players, or a disabled high-pass filter, get no static.
-                bool med = radio && e.H != null && e.H.enabled && !p.isPlayerDead;
-                if (e.F != null)
+                bool staticOn = radio && e.HighPass != null && e.HighPass.enabled && !p.isPlayerDead;
+                if (e.Filter != null)
                 {
-                    bool was = e.F.On;
-                    e.F.SetOn(med);
+                    bool was = e.Filter.On;
+                    e.Filter.SetOn(staticOn);
                     // Reveals only on an off-to-on change, not on every recheck.
-                    if (med && !was) Reveal.Symptom("static on a radio call");
+                    if (staticOn && !was) Reveal.Symptom("static on a radio call");
                 }
             }
 
@@ -72,16 +72,16 @@ namespace SignalInterference
             {
                 var w = all[i];
                 if (w == null || w.target == null) continue;
-                bool m = walkies && Walkies.On(w);
+                bool staticOn = walkies && Walkies.On(w);
                 var f = w.target.GetComponent<InterferenceFilter>();
                 // A filter is added only when a walkie needs static. Existing filters are switched
                 // either way.
                 if (f == null)
                 {
-                    if (!m) continue;
+                    if (!staticOn) continue;
                     f = InterferenceFilter.GetOrAdd(w.target, InterferenceFilter.Kind.Walkie);
                 }
-                f.SetOn(m);
+                f.SetOn(staticOn);
             }
         }
 
@@ -91,7 +91,7 @@ namespace SignalInterference
             // Untracked sources are ignored.
             if (VoiceSources.TryGetValue(src, out var e))
             {
-                if (e.F != null) e.F.SetOn(false);
+                if (e.Filter != null) e.Filter.SetOn(false);
                 VoiceSources.Remove(src);
             }
         }
@@ -100,7 +100,7 @@ namespace SignalInterference
         internal static void OnVoiceObjectsRefreshed()
         {
             foreach (var kv in VoiceSources)
-                if (kv.Value.F != null) kv.Value.F.SetOn(false);
+                if (kv.Value.Filter != null) kv.Value.Filter.SetOn(false);
             VoiceSources.Clear();
             if (DayState.Active) Recheck();
         }
@@ -130,11 +130,11 @@ namespace SignalInterference
 
         internal static void ScanWalkies()
         {
-            bool mine = DayState.Active && DayState.Has(Symptoms.RadioLines);
+            bool lines = DayState.Active && DayState.Has(Symptoms.RadioLines);
             // Flare day: the same strays feed LethalElements' radio distortion while no call is on.
             bool flare = Effects.FlareMode && !DayState.Active;
             // With neither radio lines in a call nor a flare day, there is nothing to scan.
-            if (!mine && !flare) return;
+            if (!lines && !flare) return;
             var all = WalkieTalkie.allWalkieTalkies;
             if (all == null) return;
             for (int i = 0; i < all.Count; i++)

@@ -105,18 +105,18 @@ namespace SignalInterference
             // position.
             go.transform.SetParent(w.transform, false);
             src = go.AddComponent<AudioSource>();
-            AudioSource w1 = w.thisAudio;
-            if (w1 != null)
+            AudioSource own = w.thisAudio;
+            if (own != null)
             {
-                src.outputAudioMixerGroup = w1.outputAudioMixerGroup;
-                src.spatialBlend = w1.spatialBlend;
-                src.rolloffMode = w1.rolloffMode;
-                src.minDistance = w1.minDistance;
-                src.maxDistance = w1.maxDistance;
-                src.spread = w1.spread;
-                src.priority = w1.priority;
+                src.outputAudioMixerGroup = own.outputAudioMixerGroup;
+                src.spatialBlend = own.spatialBlend;
+                src.rolloffMode = own.rolloffMode;
+                src.minDistance = own.minDistance;
+                src.maxDistance = own.maxDistance;
+                src.spread = own.spread;
+                src.priority = own.priority;
                 // The curve is copied only for Custom rolloff; the other modes ignore it.
-                if (w1.rolloffMode == AudioRolloffMode.Custom) src.SetCustomCurve(AudioSourceCurveType.CustomRolloff, w1.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
+                if (own.rolloffMode == AudioRolloffMode.Custom) src.SetCustomCurve(AudioSourceCurveType.CustomRolloff, own.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
             }
             else
             {
