@@ -59,7 +59,7 @@ namespace SignalInterference
         {
             get
             {
-                NetworkManager net = Unity.Netcode.NetworkManager.Singleton;
+                NetworkManager net = NetworkManager.Singleton;
                 // The host runs as server, so it counts here. Before the network starts or after
                 // it shuts down, IsListening is false and so is this.
                 return net != null && net.IsListening && net.IsServer;

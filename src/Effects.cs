@@ -62,18 +62,15 @@ namespace SignalInterference
         {
             float f = DayState.Factor;
             bool radio = DayState.Active && DayState.Has(Symptoms.RadioStatic);
-            float hiss = radio ? DayState.Rates.Hiss * f : 0f;
-            RadioDsp.Hiss = hiss;
+            RadioDsp.Hiss = radio ? DayState.Rates.Hiss * f : 0f;
             // Rate per second is DropRate / 10 × factor. For example, DropRate 5 at factor 2 gives
             // 1 dropout per second.
-            float drop = radio ? DayState.Rates.DropRate / 10f * f : 0f;
-            RadioDsp.DropPerSec = drop;
+            RadioDsp.DropPerSec = radio ? DayState.Rates.DropRate / 10f * f : 0f;
             // Min and max are copied even with radio off. Only the rates and VoiceEffects switch
             // the effect.
             RadioDsp.DropMin = DayState.Rates.DropMin;
             RadioDsp.DropMax = DayState.Rates.DropMax;
-            float garb = radio ? DayState.Rates.GarbRate / 10f * f : 0f;
-            RadioDsp.GarbPerSec = garb;
+            RadioDsp.GarbPerSec = radio ? DayState.Rates.GarbRate / 10f * f : 0f;
             RadioDsp.GarbMin = DayState.Rates.GarbMin;
             RadioDsp.GarbMax = DayState.Rates.GarbMax;
             RadioDsp.VoiceEffects = radio;

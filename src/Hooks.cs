@@ -44,11 +44,10 @@ namespace SignalInterference
                 if (DayState.Active && !DayState.IsHost)
                 {
                     // A client can still be marked active from the previous day until host sync arrives.
-                    bool wasActive = DayState.Active;
                     // This resets to the inactive defaults. Serial is bumped so anything comparing
-                    // it sees a change, and OnStateChanged receives the previous value.
+                    // it sees a change, and OnStateChanged is told the state was active.
                     DayState.Active = false; DayState.Severity = 0; DayState.Factor = 1f; DayState.Serial++;
-                    Effects.OnStateChanged(wasActive);
+                    Effects.OnStateChanged(true);
                 }
                 Effects.StopAll();
                 // Clearing here stops a failed code from the last day counting as a retry on the

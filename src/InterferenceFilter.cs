@@ -288,7 +288,7 @@ namespace SignalInterference
                 float hp = (lpA - lpB) * 2.2f;
 
                 uint hash = rng * 2654435761u;
-                if (hash < pops) pop = (white) * 0.9f;
+                if (hash < pops) pop = white * 0.9f;
                 pop *= popDecay;
                 if (pop < 1e-5f && pop > -1e-5f) pop = 0f;
 
@@ -422,8 +422,8 @@ namespace SignalInterference
         /// The lookup runs once. A failure is never retried.
         /// </summary>
         private static bool _init;
-        private static System.Reflection.MethodInfo _getName;
-        private static System.Reflection.PropertyInfo _setupFinished;
+        private static MethodInfo _getName;
+        private static PropertyInfo _setupFinished;
 
         private static void Init()
         {
@@ -472,8 +472,8 @@ namespace SignalInterference
     internal static class FlareLink
     {
         private static bool _init, _warned;
-        private static System.Reflection.PropertyInfo _instance, _isActive;
-        private static System.Reflection.MethodInfo _getOrAdd, _enable, _clear;
+        private static PropertyInfo _instance, _isActive;
+        private static MethodInfo _getOrAdd, _enable, _clear;
         internal static bool Found { get { Init(); return _instance != null && _isActive != null; } }
         internal static bool CanFilter { get { Init(); return _getOrAdd != null && _enable != null; } }
 

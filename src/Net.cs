@@ -145,7 +145,7 @@ namespace SignalInterference
                 int n = Rates.Count;
                 // The count is sent so the reader can cope with a different number of rates.
                 w.WriteValueSafe(in n);
-                for (int i = 0; i < n; i++) { float f = RateBuf[i]; w.WriteValueSafe(in f); }
+                for (int i = 0; i < n; i++) w.WriteValueSafe(in RateBuf[i]);
                 nm.CustomMessagingManager.SendNamedMessage(StateMsg, clientId, w, NetworkDelivery.ReliableSequenced);
             }
         }
